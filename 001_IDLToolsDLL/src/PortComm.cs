@@ -1,0 +1,180 @@
+using System;
+using System.IO.Ports;
+using System.Timers;
+
+
+namespace IDLToolsDLL
+
+{
+    public class PortComm
+    {
+        static SerialPort COMPort;
+        static System.Timers.Timer _timer;
+        static int sz2, sz, bytes;
+
+        public Boolean Finit()
+        {
+            try
+            {
+                COMPort.Close();
+                return true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
+            catch (System.IO.IOException)
+            {
+                return false;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        public Boolean Init(string comport, int baudrate, int stdoutmode, string pipename)
+        {
+
+            COMPort = new SerialPort(comport, baudrate);
+            // The receive buffer is sized well above a single packet so buffered sample streams
+            // are not lost between reads.
+            COMPort.ReadBufferSize = 9216 * 12;
+
+            _timer = new System.Timers.Timer();
+            _timer.Elapsed += new ElapsedEventHandler(Timer_Tick);
+            _timer.AutoReset = false;
+            // The one-shot timer fires after 7.5 s, longer than the 5 s read and write timeouts
+            // set once the port is open.
+            _timer.Interval = 7500;
+            try
+            {
+
+                 COMPort.Open();
+
+
+                COMPort.ReadTimeout = 5000;
+                COMPort.WriteTimeout = 5000;
+
+                return true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
+            catch (System.IO.IOException)
+            {
+                return false;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+}
+       public static byte[] SerialPortDataReceived(int expectlen)
+        {
+            SerialPort p = COMPort;
+            try
+            {
+                var c = 0;
+                // Waits until at least three bytes, the length and id, have arrived; after 100000
+                // polling rounds null is returned.
+                while ((bytes = p.BytesToRead) < 3)
+                {
+                    c++;
+
+                    for (int p1 = 0; p1 < 1000; p1++)
+                    {
+                        //do nothing, just wait
+                    }
+                    if (c > 100000)
+                    {
+                        return null;
+                    }
+              
+
+                }
+                var hdr = new byte[2];
+                int i = p.Read(hdr, 0, 2);
+                // The two length bytes are little-endian and count themselves, so only size minus
+                // 2 bytes remain to read.
+                sz = hdr[0] | (hdr[1] << 8);
+                sz2 = sz - 2;
+                _timer.Start();
+               // Spins until the full remainder is buffered; the timer is the only other thing
+               // that runs while this loop waits.
+               while ((bytes = p.BytesToRead) < sz2)
+                {                  
+
+                }
+                _timer.Stop();
+                var data = new byte[sz];
+                int ii = p.Read(data, 2, sz2);
+                // The length bytes are put back in front so callers parse the packet from offset
+                // 0.
+                data[0] = hdr[0];
+                data[1] = hdr[1];
+
+                return data;
+
+
+
+            }
+            catch (System.IO.IOException)
+            {
+                return null;
+            }
+        }
+        private void Timer_Tick(object sender, EventArgs e)
+        {
+            _timer.Stop();
+            // The remainder is shortened to whatever had arrived, and the length is rebuilt from
+            // that count.
+            sz2 = bytes;
+            sz = sz2+2;
+            byte[] data = new byte[sz];
+            int ii = COMPort.Read(data, 2, sz2);
+            data[0] = (byte)(sz & 0xFF);          
+            data[1] = (byte)((sz & 0xFF00) >>8);
+        }
+     
+        public byte[] Write(byte[] data, int val, int len, int expectlen)
+        {
+          
+            byte[] wDat = new byte[3];
+            try
+            {
+                // Both buffers are discarded first so stale bytes from an earlier exchange are not
+                // read as this reply.
+                COMPort.DiscardOutBuffer();
+                COMPort.DiscardInBuffer();
+                COMPort.Write(data, val, len);
+              
+                return SerialPortDataReceived(expectlen);
+            }
+            catch
+            {
+                // Any exception returns a two-byte-length zero stub, which callers read as a
+                // zero-size packet.
+                wDat[0] = 0x00;
+                wDat[1] = 0x00;
+                return wDat;
+            }
+        }
+
+
+
+
+        public byte[] getBytes(byte packetid, IDLPacket pkt)
+        {
+            return pkt.ObjToBytes(packetid);
+        }
+        public static IDLPacket fromBytes(byte[] arr)
+        {
+            IDLPacket obj = new IDLPacket();
+            return obj.ArrToObj(arr);
+        }
+    }
+
+
+}
