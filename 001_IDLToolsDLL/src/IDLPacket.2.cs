@@ -7,7 +7,7 @@ namespace IDLToolsDLL
     /// Inserting or reordering a member shifts every id after it up to the next explicit value and
     /// breaks the wire format.
     /// </summary>
-    public enum PacketType
+    public enum DLLPacketId
     {
         IDL_PACKET_FWVERSION    = 0x01,     /**< @brief IOCTL Firmware version packet id */
         IDL_PACKET_SINGLEREGREAD, /**< @brief IOCTL Read a single sensor register packet id */
@@ -33,6 +33,36 @@ namespace IDLToolsDLL
         IDL_PACKET_SETOTP, /**< @brief Set the sensor's OTP setting in the adapter's EEPROM */
         IDL_PACKET_SETSPMODE, /**< @brief Set specific mode packet id */
         IDL_PACKET_MULREGWRITESINGLETRANSACTION, /**< @brief Write to mulitple sensor registers in a single SPI or I2C transaction       */
+
+        PACKETID_REQ_FWVERSION = IDL_PACKET_FWVERSION,
+        PACKETID_REQ_SINMGLEREGREAD = IDL_PACKET_SINGLEREGREAD,
+        PACKETID_REQ_SINMGLEREGWRITE = IDL_PACKET_SINGLEREGWRITE,
+        PACKETID_REQ_MULREGREAD = IDL_PACKET_MULREGREAD,
+        PACKETID_REQ_RESET = IDL_PACKET_RESET,
+        PACKETID_REQ_OPENSENSOR = IDL_PACKET_OPENSENSOR,
+        PACKETID_REQ_CLOSESENSOR = IDL_PACKET_CLOSESENSOR,
+        PACKETID_REQ_ENABLEDATABUF = IDL_PACKET_ENABLEDATABUF,
+        PACKETID_REQ_GETDATABUF = IDL_PACKET_GETDATABUF,
+        PACKETID_REQ_DISABLEDATABUF = IDL_PACKET_DISABLEDATABUF,
+        PACKETID_REQ_RAWREAD = IDL_PACKET_RAWREAD,
+        PACKETID_REQ_RAWWRITE = IDL_PACKET_RAWWRITE,
+        PACKETID_REQ_OPENSENSORSEC = IDL_PACKET_OPENSENSORSEC,
+        PACKETID_REQ_READPOWER = IDL_PACKET_READPOWER,
+        PACKETID_PRES2_REQ_REGWRITE = IDL_PACKET_SINGLEREGWRITE_PRES2,
+        PACKETID_PRES2_REQ_REGREAD = IDL_PACKET_SINGLEREGREAD_PRES2,
+        PACKETID_REQ_OTP = IDL_PACKET_SETOTP,
+        PACKETID_REQ_SPMODE = IDL_PACKET_SETSPMODE,
+        PACKETID_REQ_MULREGWRITESINGLETRANSACTION = IDL_PACKET_MULREGWRITESINGLETRANSACTION,
+    }
+
+    /// <summary>
+    /// Byte offsets of the IDLP_HEADER fields in a packet.
+    /// </summary>
+    public enum IDLP_HEADER_INDEX
+    {
+        IDL_PACKET_HEADER_SIZE1 = 0,
+        IDL_PACKET_HEADER_SIZE2 = 1,
+        IDL_PACKET_HEADER_ID = 2,
     }
 
     /**
@@ -50,7 +80,7 @@ namespace IDLToolsDLL
 		[FieldOffset(1)]
 		public byte size1;
 		/// <summary>
-		/// Holds a PacketType value narrowed to a byte, so an id above 255 cannot be sent.
+		/// Holds a DLLPacketId value narrowed to a byte, so an id above 255 cannot be sent.
 		/// </summary>
 		[FieldOffset(2)]
 		public byte packetid;    /**< @brief packet id */

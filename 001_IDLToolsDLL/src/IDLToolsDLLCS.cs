@@ -605,10 +605,5 @@ namespace IDLToolsDLL
         public IDLP_HEADER header;
         public byte sensorid;
     };
-    public struct IDLPREQ_DISABLEDATABUF
-    {
-        public IDLP_HEADER header;
-        public byte sensorid;
-    };
     #endregion
 }
