@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System;
 using System.Linq;
 using System.Windows;
+using Crc32 = Force.Crc32.Crc32Algorithm;
 
 namespace NorraTia
 {

@@ -12,23 +12,6 @@ namespace NorraTia
         public static IByteConverter BE = new ByteConverterBE();
     }
     /// <summary>
-    /// Interface for endian converter
-    /// </summary>
-    public interface IByteConverter
-    {
-        byte[] ToByte(long v, int bytesize);
-        byte[] ToByte(byte v);
-        byte[] ToByte(ushort v);
-        byte[] ToByte(short v);
-        byte[] ToByte(uint v);
-        byte[] ToByte(int v);
-        Nullable<long> ToInt(byte[] v);
-        Nullable<long> ToInt(byte[] v, int startindex, int size);
-        Nullable<float> ToFloat(byte[] v);
-        Nullable<float> ToFloat(byte[] v, int startindex, int size);
-
-    }
-    /// <summary>
     /// Base class for endian converter
     /// </summary>
     abstract class ByteConverterBase

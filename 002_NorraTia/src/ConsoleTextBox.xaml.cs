@@ -89,6 +89,24 @@ namespace NorraTia
     }
 
     /// <summary>
+    /// One console line; the list shows it through ToString.
+    /// </summary>
+    class LogLine
+    {
+        string _text;
+
+        public LogLine(string text)
+        {
+            _text = text;
+        }
+
+        public override string ToString()
+        {
+            return _text;
+        }
+    }
+
+    /// <summary>
     /// Writers only touch the concurrent queue; the observable collection bound to the ListBox is
     /// changed only by Pump, Clear and the UI thread.
     /// </summary>

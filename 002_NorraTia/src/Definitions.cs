@@ -100,5 +100,26 @@ namespace NorraTia
         No = 0,
         Yes = 1
     }
+
+    public enum AsyncBufStatus
+    {
+        Empty,
+        Waitng,
+        Ready,
+        Done
+    }
+
+    public enum DLLDataType
+    {
+        Unknown = 0
+    }
+
+    /// <summary>
+    /// Device type codes of the tools and camera sides; ints, as ToolsDLLBase stores them.
+    /// </summary>
+    public static class disDeviceType
+    {
+        public const int DEV_NONE = 0;
+    }
     #endregion
 }

@@ -1,11 +1,9 @@
-using MotionLink.Properties;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Util;
 
 namespace NorraTia
 {

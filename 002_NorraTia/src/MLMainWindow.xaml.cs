@@ -193,6 +193,7 @@ namespace NorraTia
             cCtrlConnect.FWConnectPressed = FWConnectPressed;
             cCtrlConnect.BoardConnectPressed = BoardConnectPressed;
             cCtrlConnect.BoardStartPressed = BoardStartPressed;
+            cCtrlConnect.BoardPowerPressed = _core.ReadPower;
 			cCtrlConnect.BoardUnitPressed = BoardUnitPressed;
 			cCtrlConnect.Init();
 			

@@ -1,5 +1,3 @@
-using DP.Net.Extensions;
-using DP.Net.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -272,6 +272,7 @@ namespace NorraTia
                 if (cfg.Regs == null)
                     throw new Exception("Registers database not loaded");
                 cfg.Drv.SetRegsDB(cfg.Regs.DB);
+                _viz.CreateQuickRun(cfg);
 
                 bRes = true;
             }
@@ -505,9 +506,9 @@ namespace NorraTia
 
                 Properties.Settings.Default.LastSelectedCom = Properties.Settings.Default.SelectedCom;
                 _dll.Open(Properties.Settings.Default.SelectedCom, Properties.Settings.Default.SerialBaudRate, _log, _ap);
-                if (!_dll.Set(DLLParamId.DLL_RESET, 0)) //this will reinit the fw.
+                if (!_dll.Set(IDLToolsDLL.DLLParamId.RESET, 0)) //this will reinit the fw.
                     throw new Exception("FW reset error");  //reset is critical to not get packet loss     
-                int? ver = _dll.Get(DLLParamId.DLL_VERSION);
+                int? ver = _dll.Get(IDLToolsDLL.DLLParamId.FWVERSION);
                 if (!ver.HasValue)
                     throw new Exception("Connect error");
 
