@@ -373,6 +373,11 @@ namespace IDLToolsDLL
                     if (!b) Console.WriteLine("Wrong size RawWrite\r\n");
                     break;
 
+                case 0x15:
+                    b = (packet_RspMultiRegWriteSingleTransaction.header.size == Marshal.SizeOf(packet_RspMultiRegWriteSingleTransaction));
+                    if (!b) Console.WriteLine("Wrong size MultiRegWriteSingleTransaction\r\n");
+                    break;
+
                 case 0x0C:
                     b = (packet_RspRawRead.header.size == Marshal.SizeOf(packet_RspRawRead));
                     if (!b) Console.WriteLine("Wrong size RawRead\r\n");

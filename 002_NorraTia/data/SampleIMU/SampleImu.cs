@@ -193,7 +193,7 @@ namespace SampleBoards
                 log.WriteLine("Temperature read error");
                 return;
             }
-            log.WriteLine("Temperature = " + (BitConverter.ToInt16(t, 0) / 256.0 + 25).ToString("0.00") + " C");
+            log.WriteLine("Temperature = " + (BitConverter.ToInt16(t, 0) / 100.0).ToString("0.00") + " C");
         }
     }
 }
