@@ -833,7 +833,7 @@ namespace NorraTia
 	            }
 	
 	            var convValue= new byte[4];
-	            if (!RegsDB.BitCopy(regVal, 0, convValue, bitoffset, bitsize))
+	            if (!RegsDB.BitCopy(convValue, 0, regVal, bitoffset, bitsize))
 	            {
 	                return null;
 	            }
