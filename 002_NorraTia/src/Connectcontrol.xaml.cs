@@ -257,8 +257,9 @@ namespace NorraTia
                     _core.Cfgs.Remove(cfg);
                     ConnectControlCfgWindow wind = new ConnectControlCfgWindow();
                     wind.Set(cfg, _core.Cfgs);
-                    // ShowDialog returns bool?, so a null result counts as cancel.
-                    if (true == wind.ShowDialog())
+                    // The dialog reports OK through getresult, as in the Add flow.
+                    wind.ShowDialog();
+                    if (wind.getresult())
                     {
                         _core.Cfgs.Add(wind.CreateCfg());
                         UpdateCfgs(true);
