@@ -87,7 +87,8 @@ namespace NorraTia
         }
         public void CancelWait()
         {
-            // _cancel is never reset, so from here on every WaitNotEmpty returns at once.
+            // _cancel stays set until UnlockEnqueue starts the next worker, so until then every
+            // WaitNotEmpty returns at once.
             _cancel.Set();
         }
         public void UnlockEnqueue()
@@ -95,6 +96,7 @@ namespace NorraTia
             lock (this)
             {
                 _isenqueuelocked = false;
+                _cancel.Reset();
             }
         }
         public void LockEnqueue()

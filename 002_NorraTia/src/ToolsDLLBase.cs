@@ -321,9 +321,12 @@ namespace NorraTia
         }
         private void RunThread()
         {
-            _threadstarted.Set();
             // maybe data may left there
             _data.UnlockEnqueue();
+            // Signalled once calls are taken and IsRunning is true, which StartThread's caller
+            // reads next.
+            _status = DLLStatus.Idle;
+            _threadstarted.Set();
 
             while (true)
             {

@@ -7,11 +7,28 @@ using Xunit;
 namespace NorraTia.Tests
 {
     /// <summary>
+    /// Closes the link after the last LibraryTests test if one of them opened it, since other
+    /// classes expect to find it closed.
+    /// </summary>
+    public sealed class LibraryLink : IDisposable
+    {
+        public bool Opened;
+
+        public void Dispose()
+        {
+            if (Opened && ToolsDLL.Instance.IsRunning)
+            {
+                ToolsDLL.Instance.Close();
+            }
+        }
+    }
+
+    /// <summary>
     /// The library's calls through ToolsDLL.Instance against the adapter stand-in, asserting on
     /// what the stand-in computes (register map and formulas in stubs/AdapterSim).
     /// </summary>
     [Collection("adapter")]
-    public class LibraryTests
+    public class LibraryTests : IClassFixture<LibraryLink>
     {
         private const int CtrlAccel = 0x10;
         private const int PwrCtrl = 0x12;
@@ -20,11 +37,19 @@ namespace NorraTia.Tests
         private const int Odr100Hz = 0x30;
         private static readonly ToolsDLL Dll = ToolsDLL.Instance;
 
-        public LibraryTests(AdapterLink link)
+        public LibraryTests(AdapterLink link, LibraryLink own)
         {
             if (!Dll.IsRunning)
             {
                 Dll.Open(link.Port, 921600, new ListLogger(), null);
+                own.Opened = true;
+                // Open returns once the worker has started, a moment before it takes calls and
+                // reports IsRunning.
+                for (int i = 0; i < 500 && !Dll.IsRunning; i++)
+                {
+                    Thread.Sleep(10);
+                }
+                Assert.True(Dll.IsRunning);
             }
         }
 
