@@ -43,12 +43,6 @@ namespace NorraTia.Tests
             {
                 Dll.Open(link.Port, 921600, new ListLogger(), null);
                 own.Opened = true;
-                // Open returns once the worker has started, a moment before it takes calls and
-                // reports IsRunning.
-                for (int i = 0; i < 500 && !Dll.IsRunning; i++)
-                {
-                    Thread.Sleep(10);
-                }
                 Assert.True(Dll.IsRunning);
             }
         }
