@@ -19,24 +19,12 @@ namespace NorraTia
         const int FFTSIZE = 256;
         const int UPDATETIME = 100;
 
-        static readonly Brush[] LINECOLORS = new Brush[]
-        {
-            Brushes.Red, Brushes.Green, Brushes.Blue, Brushes.Orange,
-            Brushes.Purple, Brushes.Teal, Brushes.Brown, Brushes.Black
-        };
-
         List<float[]> _history = new List<float[]>();
         List<Polyline> _lines = new List<Polyline>();
         DispatcherTimer _timer = new DispatcherTimer();
         bool _refreshrequired = false;
         string _title;
-        ILogger _log;
-        int _yrange;
         int _fsr;
-        int _fulldac;
-        int _unit;
-        double _tempcoef;
-        double _temperature;
 
         public FFTViewer()
         {
@@ -94,14 +82,7 @@ namespace NorraTia
                 max = 1;
             }
 
-            while (_lines.Count < count)
-            {
-                Polyline line = new Polyline();
-                line.Stroke = LINECOLORS[_lines.Count % LINECOLORS.Length];
-                line.StrokeThickness = 1;
-                cCanvas.Children.Add(line);
-                _lines.Add(line);
-            }
+            PlotControl.AddLines(cCanvas, _lines, count);
 
             double width = cCanvas.ActualWidth;
             double height = cCanvas.ActualHeight;
@@ -173,46 +154,26 @@ namespace NorraTia
 
         public void SetData(SensorData data)
         {
-            if (_history.Count >= FFTSIZE)
-            {
-                _history.RemoveAt(0);
-            }
-            float[] values = new float[data.Count];
-            for (int i = 0; i < data.Count; i++)
-            {
-                values[i] = data.GetAt(i);
-            }
-            _history.Add(values);
+            PlotControl.AddSample(_history, data, FFTSIZE);
             _refreshrequired = true;
         }
 
         public void SetDataDescription(SensorDataFormat format, ILogger log)
         {
-            _log = log;
             _title = format.Name;
-            cLegend.Children.Clear();
-            for (int i = 0; i < format.ColNames.Length; i++)
-            {
-                Rectangle mark = new Rectangle();
-                mark.Width = 12;
-                mark.Height = 3;
-                mark.Fill = LINECOLORS[i % LINECOLORS.Length];
-                mark.Margin = new Thickness(8, 0, 3, 0);
-                cLegend.Children.Add(mark);
-                cLegend.Children.Add(new TextBlock() { Text = format.ColNames[i] });
-            }
+            PlotControl.FillLegend(cLegend, format.ColNames);
         }
 
         /// <summary>
-        /// These members only store what they are given; the spectrum always scales itself.
+        /// Only the FSR is kept, to be read back; the spectrum always scales itself.
         /// </summary>
         public bool GetCheckboxStatus() { return false; }
         public int GetFSRSetting() { return _fsr; }
-        public void SetYAxis(int val) { _yrange = val; }
-        public void setFSR(int FSR, int fullDAC) { _fsr = FSR; _fulldac = fullDAC; }
-        public void setUnit(int unit) { _unit = unit; }
-        public void setTempAccelCoef(double tempCoeff) { _tempcoef = tempCoeff; }
-        public void setTemperature(double temperature) { _temperature = temperature; }
+        public void SetYAxis(int val) { }
+        public void setFSR(int FSR, int fullDAC) { _fsr = FSR; }
+        public void setUnit(int unit) { }
+        public void setTempAccelCoef(double tempCoeff) { }
+        public void setTemperature(double temperature) { }
 
         private void cCanvas_SizeChanged(object sender, SizeChangedEventArgs e)
         {

@@ -15,13 +15,10 @@ namespace NorraTia
         const double HALFBAR = 150;
 
         string _title;
-        ILogger _log;
         int _yrange;
         int _fsr;
         int _fulldac;
         int _unit;
-        double _tempcoef;
-        double _temperature;
 
         public GyroViewer()
         {
@@ -89,7 +86,6 @@ namespace NorraTia
 
         public void SetDataDescription(SensorDataFormat format, ILogger log)
         {
-            _log = log;
             _title = format.Name;
         }
 
@@ -124,12 +120,10 @@ namespace NorraTia
 
         public void setTempAccelCoef(double tempCoeff)
         {
-            _tempcoef = tempCoeff;
         }
 
         public void setTemperature(double temperature)
         {
-            _temperature = temperature;
         }
     }
 }

@@ -9,17 +9,11 @@ namespace NorraTia
     public partial class PedometerControl : UserControl, ISensorDataReciver
     {
         string _title;
-        ILogger _log;
         /// <summary>
         /// -1 until the first sample, so the first count shown sets no step time.
         /// </summary>
         long _steps = -1;
         int _fsr;
-        int _fulldac;
-        int _unit;
-        int _yrange;
-        double _tempcoef;
-        double _temperature;
 
         public PedometerControl()
         {
@@ -59,19 +53,18 @@ namespace NorraTia
 
         public void SetDataDescription(SensorDataFormat format, ILogger log)
         {
-            _log = log;
             _title = format.Name;
         }
 
         /// <summary>
-        /// These members only store what they are given.
+        /// Only the FSR is kept, to be read back.
         /// </summary>
         public bool GetCheckboxStatus() { return false; }
         public int GetFSRSetting() { return _fsr; }
-        public void SetYAxis(int val) { _yrange = val; }
-        public void setFSR(int FSR, int fullDAC) { _fsr = FSR; _fulldac = fullDAC; }
-        public void setUnit(int unit) { _unit = unit; }
-        public void setTempAccelCoef(double tempCoeff) { _tempcoef = tempCoeff; }
-        public void setTemperature(double temperature) { _temperature = temperature; }
+        public void SetYAxis(int val) { }
+        public void setFSR(int FSR, int fullDAC) { _fsr = FSR; }
+        public void setUnit(int unit) { }
+        public void setTempAccelCoef(double tempCoeff) { }
+        public void setTemperature(double temperature) { }
     }
 }

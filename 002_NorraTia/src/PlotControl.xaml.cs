@@ -22,7 +22,7 @@ namespace NorraTia
         /// <summary>
         /// Line colours by value index; more values than colours reuse them from the start.
         /// </summary>
-        static readonly Brush[] LINECOLORS = new Brush[]
+        internal static readonly Brush[] LINECOLORS = new Brush[]
         {
             Brushes.Red, Brushes.Green, Brushes.Blue, Brushes.Orange,
             Brushes.Purple, Brushes.Teal, Brushes.Brown, Brushes.Black
@@ -41,8 +41,6 @@ namespace NorraTia
         int _fsr = 0;
         int _fulldac = 0;
         int _unit = 0;
-        double _tempcoef;
-        double _temperature;
 
         public PlotControl()
         {
@@ -105,14 +103,7 @@ namespace NorraTia
                 range = 1;
             }
 
-            while (_lines.Count < count)
-            {
-                Polyline line = new Polyline();
-                line.Stroke = LINECOLORS[_lines.Count % LINECOLORS.Length];
-                line.StrokeThickness = 1;
-                cCanvas.Children.Add(line);
-                _lines.Add(line);
-            }
+            AddLines(cCanvas, _lines, count);
 
             // The newest sample is at the right edge; x = 0 is MAXPOINTS - 1 samples earlier.
             double xstep = width / (MAXPOINTS - 1);
@@ -152,17 +143,40 @@ namespace NorraTia
             {
                 return;
             }
-            if (_history.Count >= MAXPOINTS)
+            AddSample(_history, data, MAXPOINTS);
+            _refreshrequired = true;
+        }
+
+        /// <summary>
+        /// Keeps the values of the newest max samples; the oldest goes first.
+        /// </summary>
+        internal static void AddSample(List<float[]> history, SensorData data, int max)
+        {
+            if (history.Count >= max)
             {
-                _history.RemoveAt(0);
+                history.RemoveAt(0);
             }
             float[] values = new float[data.Count];
             for (int i = 0; i < data.Count; i++)
             {
                 values[i] = data.GetAt(i);
             }
-            _history.Add(values);
-            _refreshrequired = true;
+            history.Add(values);
+        }
+
+        /// <summary>
+        /// Adds polylines to the canvas, in line colour order, until there are count of them.
+        /// </summary>
+        internal static void AddLines(Canvas canvas, List<Polyline> lines, int count)
+        {
+            while (lines.Count < count)
+            {
+                Polyline line = new Polyline();
+                line.Stroke = LINECOLORS[lines.Count % LINECOLORS.Length];
+                line.StrokeThickness = 1;
+                canvas.Children.Add(line);
+                lines.Add(line);
+            }
         }
 
         /// <summary>
@@ -172,16 +186,21 @@ namespace NorraTia
         {
             _log = log;
             _title = format.Name;
-            cLegend.Children.Clear();
-            for (int i = 0; i < format.ColNames.Length; i++)
+            FillLegend(cLegend, format.ColNames);
+        }
+
+        internal static void FillLegend(Panel legend, string[] colnames)
+        {
+            legend.Children.Clear();
+            for (int i = 0; i < colnames.Length; i++)
             {
                 Rectangle mark = new Rectangle();
                 mark.Width = 12;
                 mark.Height = 3;
                 mark.Fill = LINECOLORS[i % LINECOLORS.Length];
                 mark.Margin = new Thickness(8, 0, 3, 0);
-                cLegend.Children.Add(mark);
-                cLegend.Children.Add(new TextBlock() { Text = format.ColNames[i] });
+                legend.Children.Add(mark);
+                legend.Children.Add(new TextBlock() { Text = colnames[i] });
             }
         }
 
@@ -217,12 +236,10 @@ namespace NorraTia
 
         public void setTempAccelCoef(double tempCoeff)
         {
-            _tempcoef = tempCoeff;
         }
 
         public void setTemperature(double temperature)
         {
-            _temperature = temperature;
         }
 
         private void cCanvas_SizeChanged(object sender, SizeChangedEventArgs e)

@@ -91,6 +91,16 @@ namespace Xceed.Wpf.AvalonDock.Layout
             get { return Enumerable.Empty<LayoutElement>(); }
         }
 
+        /// <summary>
+        /// Puts this element and everything below it under root.
+        /// </summary>
+        internal void Adopt(LayoutRoot root)
+        {
+            Root = root;
+            foreach (var c in ChildElements)
+                c.Adopt(root);
+        }
+
         internal void Changed()
         {
             if (Root != null && Root.Manager != null)
@@ -119,21 +129,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
         internal override IEnumerable<LayoutElement> ChildElements
         {
             get { return _children; }
-        }
-
-        internal void Adopt(LayoutRoot root)
-        {
-            Root = root;
-            foreach (var c in _children)
-            {
-                c.Root = root;
-                var group = c as LayoutPanel;
-                if (group != null)
-                    group.Adopt(root);
-                var pane = c as LayoutDocumentPane;
-                if (pane != null)
-                    pane.Adopt(root);
-            }
         }
     }
 
