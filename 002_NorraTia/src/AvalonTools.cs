@@ -103,6 +103,11 @@ namespace NorraTia
                 // Ids whose tab is already gone are skipped. The list is emptied either way.
                 if (r != null)
                 {
+                    var table = r.Content as DataControl;
+                    if (table != null)
+                    {
+                        table.OnClosingControl();
+                    }
 		            r.Close();
                 }
             }

@@ -183,8 +183,8 @@ namespace NorraTia
             _devstr.RestoreFromString(Properties.Settings.Default.DefStringBaud);
             if (cComboBoxSerialPorts.Items.Count > 0)
             {
-                if (cComboBoxSerialPorts.Items.Contains(_devstr.Get(Properties.Settings.Default.LastSelectedCom)))
-                    cComboBoxSerialPorts.SelectedItem = _devstr.Get(Properties.Settings.Default.LastSelectedCom);
+                if (cComboBoxSerialPorts.Items.Contains(Properties.Settings.Default.LastSelectedCom))
+                    cComboBoxSerialPorts.SelectedItem = Properties.Settings.Default.LastSelectedCom;
                 else
                     cComboBoxSerialPorts.SelectedIndex = 0;
                 // The connect button and port selector are enabled only when at least one port was

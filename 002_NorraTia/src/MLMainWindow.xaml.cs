@@ -374,6 +374,7 @@ namespace NorraTia
 				if (board.Drv != null)
 				{
 					_core.BoardDisconnect(board);
+					_avalon.SaveCurrentLayout();
 					_avalon.RemoveTempTabs(board);
 				}
 			}
@@ -432,6 +433,7 @@ namespace NorraTia
 			if (cfg.Drv != null)
             {
                 _core.BoardDisconnect(cfg);
+				_avalon.SaveCurrentLayout();
 				_avalon.RemoveTempTabs(cfg);
 				return;
 			}

@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Controls;
 
 namespace NorraTia
@@ -9,10 +8,6 @@ namespace NorraTia
     public partial class PedometerControl : UserControl, ISensorDataReciver
     {
         string _title;
-        /// <summary>
-        /// -1 until the first sample, so the first count shown sets no step time.
-        /// </summary>
-        long _steps = -1;
         int _fsr;
 
         public PedometerControl()
@@ -29,26 +24,14 @@ namespace NorraTia
             {
                 return;
             }
-            long steps = (long)data.F0;
-            if (steps == _steps)
-            {
-                return;
-            }
-            if (_steps >= 0)
-            {
-                cLastStep.Content = "Last step: " + DateTime.Now.ToString("HH:mm:ss");
-            }
-            _steps = steps;
-            cSteps.Text = steps.ToString();
+            cSteps.Text = ((long)data.F0).ToString();
         }
 
         public string Title { get { return _title; } }
 
         public void Clear()
         {
-            _steps = -1;
             cSteps.Text = "0";
-            cLastStep.Content = "Last step: -";
         }
 
         public void SetDataDescription(SensorDataFormat format, ILogger log)

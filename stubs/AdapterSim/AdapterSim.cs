@@ -5,12 +5,12 @@
 //
 // Protocol: every frame starts with a 2-byte little-endian length counting the whole frame, then
 // the packet id; a reply echoes the request id. Answered ids: 0x01 FW version (1.0.24), 0x02 and
-// 0x12 single register read, 0x03 and 0x11 single register write, 0x04 multi-register read, 0x05
-// multi-register write, 0x06 reset, 0x07 and 0x0E open sensor, 0x08 close sensor, 0x09, 0x0A and
-// 0x0B data buffer enable, get and disable, 0x0C and 0x0D raw read and write, 0x10 read power,
-// 0x13 set OTP, 0x14 special mode, 0x15 multi-register write in one transaction. Any other id gets
-// no reply and a line on stderr. Requests for a sensor id that is not open get a well-formed reply
-// whose result, value or data is 0.
+// 0x12 single register read, 0x03 and 0x11 single register write, 0x04 multi-register read, 0x06
+// reset, 0x07 and 0x0E open sensor, 0x08 close sensor, 0x09, 0x0A and 0x0B data buffer enable, get
+// and disable, 0x0C and 0x0D raw read and write, 0x10 read power, 0x13 set OTP, 0x14 special mode,
+// 0x15 multi-register write in one transaction. Any other id gets no reply and a line on stderr.
+// Requests for a sensor id that is not open get a well-formed reply whose result, value or data
+// is 0.
 //
 // What it models, all computed from state and elapsed time (nothing is canned):
 // - Open sensor hands out ids 1, 2, 3, ... (never 0), each with its own 256 bytes of register
@@ -30,7 +30,7 @@
 //     0x30..0x31 TEMP_OUT    signed 16-bit, low byte first, 0.01 degC per LSB: 25 degC plus a
 //                            1.5 degC sine drift with a 120 s period (2500 = 25.00 degC)
 //     other      plain read/write memory (0x50..0x51 for bit-field tests; 0x60..0x78 is the
-//                25-byte block that set OTP stores)
+//                25-byte block that set OTP returns)
 //   Writes read back, except WHO_AM_I, INT_STATUS and the data registers, which ignore writes.
 // - Data buffer: samples are taken at the CTRL_ACCEL ODR, worked out from elapsed time when a get
 //   request comes in; a sample is queued only when (register[intregaddr] & intregdata) != 0, as
@@ -38,8 +38,8 @@
 //   returns whole records only, as many as fit in buffersize - 5 (and in 4096 bytes, see Sensor).
 // - Read power (sensor id 0 = the whole adapter): currents in uA worked out from each open
 //   sensor's PWR_CTRL and ODR, see Sensor.AddCurrents.
-// - Set OTP keeps a copy of registers 0x60..0x78 per sensor id in the adapter and returns it.
-//   Special mode is stored per sensor; its reply carries the sensor id, or 0 if it is not open.
+// - Set OTP returns the sensor's registers 0x60..0x78. Special mode is stored per sensor; its
+//   reply carries the sensor id, or 0 if it is not open.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -86,7 +86,6 @@ namespace AdapterSim
         private const int OtpSize = 25;
 
         private readonly Dictionary<int, Sensor> _sensors = new Dictionary<int, Sensor>();
-        private readonly Dictionary<int, byte[]> _otp = new Dictionary<int, byte[]>();
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private int _nextid = 1;
 
@@ -155,33 +154,28 @@ namespace AdapterSim
                 }
 
                 case 0x04:
+                case 0x0C:
                 {
+                    // 0x04 reads the registers, 0x0C the raw area.
                     byte addr = Arg(frame, 4);
                     byte stride = Arg(frame, 5);
                     byte size = Arg(frame, 6);
                     var data = new byte[size];
                     for (int i = 0; i < size && sensor != null; i++)
                     {
-                        data[i] = sensor.Read(addr + i * stride, now);
+                        data[i] = id == 0x04 ? sensor.Read(addr + i * stride, now) : sensor.ReadRaw(addr + i * stride);
                     }
                     return Reply(id, new byte[] { sensorid, addr, stride, size }, data);
                 }
 
-                case 0x05:
                 case 0x15:
                 {
-                    // 0x05 has a stride byte before size; 0x15 has none and writes consecutively.
+                    // Writes size consecutive registers from addr.
                     byte addr = Arg(frame, 4);
-                    byte stride = id == 0x05 ? Arg(frame, 5) : (byte)1;
-                    int sizeat = id == 0x05 ? 6 : 5;
-                    byte size = Arg(frame, sizeat);
-                    for (int i = 0; i < size && sizeat + 1 + i < frame.Length && sensor != null; i++)
+                    byte size = Arg(frame, 5);
+                    for (int i = 0; i < size && 6 + i < frame.Length && sensor != null; i++)
                     {
-                        sensor.Write(addr + i * stride, frame[sizeat + 1 + i]);
-                    }
-                    if (id == 0x05)
-                    {
-                        return Reply(id, sensorid, addr, stride, size);
+                        sensor.Write(addr + i, frame[6 + i]);
                     }
                     return Reply(id, sensorid, addr, size);
                 }
@@ -193,7 +187,7 @@ namespace AdapterSim
 
                 case 0x07:
                 case 0x0E:
-                    return Reply(id, Open(Arg(frame, 3), Arg(frame, 4), Arg(frame, 5), Arg(frame, 6)));
+                    return Reply(id, Open(Arg(frame, 3)));
 
                 case 0x08:
                     return Reply(id, Flag(_sensors.Remove(sensorid)));
@@ -222,19 +216,6 @@ namespace AdapterSim
                 case 0x0B:
                     return Disable(frame);
 
-                case 0x0C:
-                {
-                    byte addr = Arg(frame, 4);
-                    byte stride = Arg(frame, 5);
-                    byte size = Arg(frame, 6);
-                    var data = new byte[size];
-                    for (int i = 0; i < size && sensor != null; i++)
-                    {
-                        data[i] = sensor.ReadRaw(addr + i * stride);
-                    }
-                    return Reply(id, new byte[] { sensorid, addr, stride, size }, data);
-                }
-
                 case 0x0D:
                 {
                     byte addr = Arg(frame, 4);
@@ -252,21 +233,13 @@ namespace AdapterSim
                     return ReadPower(sensorid);
 
                 case 0x13:
-                {
-                    var otp = new byte[OtpSize];
-                    if (sensor != null)
-                    {
-                        otp = sensor.OtpBlock(OtpSize);
-                        _otp[sensorid] = otp;
-                    }
-                    return Reply(id, new byte[] { sensorid }, otp);
-                }
+                    return Reply(id, new byte[] { sensorid }, sensor != null ? sensor.OtpBlock(OtpSize) : new byte[OtpSize]);
 
                 case 0x14:
                 {
                     if (sensor != null)
                     {
-                        sensor.SetSpecialMode(Arg(frame, 4), new byte[] { Arg(frame, 5), Arg(frame, 6), Arg(frame, 7), Arg(frame, 8), Arg(frame, 9) });
+                        sensor.SpecialMode = Arg(frame, 4);
                         Console.Error.WriteLine("AdapterSim: sensor " + sensorid + " special mode " + sensor.SpecialMode);
                     }
                     return Reply(id, sensor != null ? sensorid : (byte)0);
@@ -278,7 +251,7 @@ namespace AdapterSim
             }
         }
 
-        private byte Open(byte interfaceid, byte intopt, byte options, byte options1)
+        private byte Open(byte interfaceid)
         {
             for (int tries = 0; tries < 255; tries++)
             {
@@ -286,7 +259,7 @@ namespace AdapterSim
                 _nextid = _nextid == 255 ? 1 : _nextid + 1;
                 if (!_sensors.ContainsKey(id))
                 {
-                    _sensors[id] = new Sensor(interfaceid, intopt, options, options1);
+                    _sensors[id] = new Sensor();
                     Console.Error.WriteLine("AdapterSim: sensor " + id + " opened on interface " + interfaceid);
                     return (byte)id;
                 }

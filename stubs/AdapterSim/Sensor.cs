@@ -56,25 +56,12 @@ namespace AdapterSim
             public byte[] Bytes;
         }
 
-        public Sensor(byte interfaceid, byte intopt, byte options, byte options1)
+        public Sensor()
         {
-            Interface = interfaceid;
-            Options = new byte[] { intopt, options, options1 };
-            SpecialOptions = new byte[5];
             _regs[WhoAmI] = WhoAmIValue;
         }
 
-        /// <summary>
-        /// Interface id the sensor was opened on, and the open request's intopt, options and
-        /// options1 (0 for a plain open).
-        /// </summary>
-        public byte Interface { get; private set; }
-
-        public byte[] Options { get; private set; }
-
-        public byte SpecialMode { get; private set; }
-
-        public byte[] SpecialOptions { get; private set; }
+        public byte SpecialMode { get; set; }
 
         private bool AccelEnabled
         {
@@ -140,12 +127,6 @@ namespace AdapterSim
             var otp = new byte[size];
             Buffer.BlockCopy(_regs, OtpFirst, otp, 0, size);
             return otp;
-        }
-
-        public void SetSpecialMode(byte mode, byte[] options)
-        {
-            SpecialMode = mode;
-            SpecialOptions = options;
         }
 
         /// <summary>

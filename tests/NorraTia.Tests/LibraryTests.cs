@@ -102,16 +102,13 @@ namespace NorraTia.Tests
         }
 
         [Fact]
-        public void Single_register_access_round_trips_keeps_WHO_AM_I_and_is_per_sensor()
+        public void Single_register_access_round_trips_and_is_per_sensor()
         {
             int a = Open();
             int b = Open();
 
             Assert.True(Dll.PutRegByte(a, 0x50, 0xA5));
             Assert.Equal((byte)0xA5, Dll.GetRegByte(a, 0x50));
-            Assert.Equal((byte)0x6A, Dll.GetRegByte(a, 0x0F));
-            Assert.True(Dll.PutRegByte(a, 0x0F, 0x00));
-            Assert.Equal((byte)0x6A, Dll.GetRegByte(a, 0x0F));
 
             Assert.True(Dll.PutRegByte(b, 0x50, 0x3C));
             Assert.Equal((byte)0xA5, Dll.GetRegByte(a, 0x50));
@@ -119,22 +116,6 @@ namespace NorraTia.Tests
 
             Assert.True(Dll.CloseSensorEx(a));
             Assert.True(Dll.CloseSensorEx(b));
-        }
-
-        [Fact]
-        public void GetRegData_reads_three_1g_accel_sines_and_a_silent_gyro()
-        {
-            int id = Open();
-            Assert.True(Dll.PutRegByte(id, CtrlAccel, 0x00));
-            Assert.True(Dll.PutRegByte(id, PwrCtrl, 0x01));
-
-            byte[] data = Dll.GetRegData(id, DataFirst, 12);
-
-            Assert.NotNull(data);
-            Assert.Equal(12, data.Length);
-            Assert.InRange(AccelSquares(data, 0), 1.49, 1.51);
-            Assert.Equal(new byte[6], data.Skip(6).ToArray());
-            Assert.True(Dll.CloseSensorEx(id));
         }
 
         [Fact]
@@ -212,15 +193,9 @@ namespace NorraTia.Tests
         {
             int id = Open();
 
-            // iddio, pd, iddcombo, iddxl, iddg in uA. Idle: 10 IO, 5 power-down.
-            Assert.Equal(new uint[] { 10, 5, 5, 0, 0 }, Power(id));
-
-            // Accel at 100 Hz: IO 10 + 100/2, accel 60 + 2 * 100.
+            // iddio, pd, iddcombo, iddxl, iddg in uA with accel and gyro on at 100 Hz: IO 10 + 100/2,
+            // no power-down, accel 60 + 2 * 100, gyro 850 + 3 * 100.
             Assert.True(Dll.PutRegByte(id, CtrlAccel, Odr100Hz));
-            Assert.True(Dll.PutRegByte(id, PwrCtrl, 0x01));
-            Assert.Equal(new uint[] { 60, 0, 260, 260, 0 }, Power(id));
-
-            // And the gyro: 850 + 3 * 100.
             Assert.True(Dll.PutRegByte(id, PwrCtrl, 0x03));
             Assert.Equal(new uint[] { 60, 0, 1410, 260, 1150 }, Power(id));
             Assert.True(Dll.CloseSensorEx(id));

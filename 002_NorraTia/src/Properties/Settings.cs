@@ -58,7 +58,7 @@ namespace NorraTia.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("True")]
+        [DefaultSettingValue("False")]
         public bool IsAutoConnectFW
         {
             get { return (bool)this["IsAutoConnectFW"]; }
