@@ -703,9 +703,9 @@ namespace NorraTia
             }
 
             int regsize;
-            // Byte count is bitsize rounded up to whole bytes and capped at 4. For example 12 bits
-            // gives 2 bytes and 40 bits gives 4.
-            regsize = bitsize/8 + (bitsize %8 == 0 ? 0 : 1);
+            // Byte count is bitoffset plus bitsize rounded up to whole bytes and capped at 4. For
+            // example 12 bits at offset 0 gives 2 bytes, 8 bits at offset 4 gives 2, 40 bits gives 4.
+            regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
             if(regsize > 4)
             {
@@ -792,8 +792,8 @@ namespace NorraTia
             }
 
             int regsize;
-            // Same sizing as Put: ceil(bitsize/8), capped at 4 bytes.
-            regsize = bitsize/8 + (bitsize %8 == 0 ? 0 : 1);
+            // Same sizing as Put: ceil((bitoffset + bitsize)/8), capped at 4 bytes.
+            regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
             if(regsize > 4)
             {
@@ -838,7 +838,8 @@ namespace NorraTia
 	                return null;
 	            }
 	
-	            var bitval = _bc.ToInt(convValue, 0, regsize);
+	            // The field now starts at bit 0, so its own byte count is converted.
+	            var bitval = _bc.ToInt(convValue, 0, bitsize/8 + (bitsize %8 == 0 ? 0 : 1));
 	            if (!bitval.HasValue)
 	            {
 	                return null;

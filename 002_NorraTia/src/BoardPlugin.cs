@@ -31,17 +31,18 @@ namespace NorraTia
                     param.GenerateExecutable = false;
                     param.IncludeDebugInformation = false;
                     CompilerResults cr = provider.CompileAssemblyFromFile(param, filenames);
-                    // Errors also holds warnings, so a warning alone stops the load. Only the
-                    // first entry is logged and thrown.
-                    if (cr.Errors.Count > 0)
+                    // Errors also holds warnings, which do not stop the load. Only the first error
+                    // is logged and thrown.
+                    if (cr.Errors.HasErrors)
                     {
+                        CompilerError err = cr.Errors.Cast<CompilerError>().First(e => !e.IsWarning);
                         log.WriteLine("");
                         log.WriteLine("Compile error");
-                        log.WriteLine(cr.Errors[0].FileName);
-                        log.WriteLine("At line " + cr.Errors[0].Line.ToString());
-                        log.WriteLine(cr.Errors[0].ErrorText);
+                        log.WriteLine(err.FileName);
+                        log.WriteLine("At line " + err.Line.ToString());
+                        log.WriteLine(err.ErrorText);
                         log.WriteLine("");
-                        throw new Exception("Plugin compile error " + cr.Errors[0].ErrorText );
+                        throw new Exception("Plugin compile error " + err.ErrorText );
                     }
 			        // classname must be the full namespace-qualified name. Otherwise GetType gives
 			        // null, which is rejected below.

@@ -77,7 +77,7 @@ namespace NorraTia
                     // half-precision value.
                     return (float)BitConverter.ToInt16(Shuffle(v), 0);
                 case 4:
-                    return BitConverter.ToSingle(v, 0);
+                    return BitConverter.ToSingle(Shuffle(v), 0);
                 default:
                     return null;
             }

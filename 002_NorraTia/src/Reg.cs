@@ -98,7 +98,7 @@ namespace NorraTia
         /// </summary>
         public RegBitInfo GetBit(int index)
         {
-            RepackBits(index);
+            RepackBits(index + 1);
             return bit[index];
         }
 
@@ -245,9 +245,8 @@ namespace NorraTia
         public void Load(string filename)
         {
             XmlSerializer ser = new XmlSerializer(typeof(RegInfo[]));
-            FileStream fs = File.Open(filename, FileMode.Open);
-            Regs = ser.Deserialize(fs) as RegInfo[];
-            fs.Close();
+            using (FileStream fs = File.Open(filename, FileMode.Open))
+                Regs = ser.Deserialize(fs) as RegInfo[];
             // Clears the updated flags that any Value elements in the file set during
             // deserialization, so PORV checks reflect only values assigned afterwards.
             DisableValueFlags();

@@ -157,7 +157,7 @@ namespace NorraTia
             bool bRes = false;
             foreach (var cfg in _cfgs)
             {
-                if (cfg.Drv.GetSettings().SelfCalSupported)
+                if (cfg.Drv != null && cfg.Drv.GetSettings().SelfCalSupported)
                 {
                     bRes = cfg.Drv.doSelfCal();
                     break;
@@ -279,6 +279,8 @@ namespace NorraTia
 
             catch (Exception ex)
             {
+                if (cfg.Drv != null && cfg.Drv.SensorId != 0)
+                    _dll.CloseSensorEx(cfg.Drv.SensorId);
                 cfg.Drv = null;
                 cfg.IsRunning = false;
                 Error(ex.Message, true);
@@ -295,15 +297,14 @@ namespace NorraTia
         /// </summary>
         public void BoardDisconnect(BoardCfg cfg)
         {
-            //added to check if someone accidentally closes FW windows prior to closing the Sensor GUI.
-            if (_dll.IsRunning == false)
-                return;
             if (cfg.Drv == null)
                 return;
 
             // The id is kept because Drv is set to null before the log line.
             int iSensorId = cfg.Drv.SensorId;
-            _dll.CloseSensorEx(cfg.Drv.SensorId);
+            //added to check if someone accidentally closes FW windows prior to closing the Sensor GUI.
+            if (_dll.IsRunning)
+                _dll.CloseSensorEx(cfg.Drv.SensorId);
             cfg.Drv.Close();
             cfg.IsRunning = false;
             cfg.Drv = null;
@@ -415,7 +416,10 @@ namespace NorraTia
                 proc.WaitForExit();
 
                 if (proc.ExitCode != 0)
+                {
+                    proc.Close();
                     throw new Exception("Please check Troubleshooting page for Flash Atmel");
+                }
                 _log.WriteLine("MotionLink firmware download to Atmel is complete!");
 
                 proc.Close();
@@ -452,7 +456,10 @@ namespace NorraTia
                 proc.WaitForExit();
 
                 if (proc.ExitCode != 0)
+                {
+                    proc.Close();
                     throw new Exception("Please check Troubleshooting page for Reset Atmel");
+                }
                 _log.WriteLine("Atmel MCU reset is complete!");
                 proc.Close();
             }

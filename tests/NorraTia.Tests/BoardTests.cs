@@ -111,6 +111,10 @@ namespace NorraTia.Tests
             string info = Path.Combine(dir, "BadDriver", BoardInfo.BOARDINFOFILE);
             File.WriteAllText(info, File.ReadAllText(info).Replace(BOARD, "Bad Driver"));
             File.WriteAllText(Path.Combine(dir, "BadDriver", "SampleImu.cs"), "class Broken {");
+            AdapterLink.CopyDir(Path.Combine("data", "SampleIMU"), Path.Combine(dir, "Warned"));
+            info = Path.Combine(dir, "Warned", BoardInfo.BOARDINFOFILE);
+            File.WriteAllText(info, File.ReadAllText(info).Replace(BOARD, "Warned"));
+            File.AppendAllText(Path.Combine(dir, "Warned", "SampleImu.cs"), "class Warned { void F() { int unused; } }");
             Directory.CreateDirectory(Path.Combine(dir, "NotABoard"));
 
             var log = new ListLogger();
@@ -118,19 +122,20 @@ namespace NorraTia.Tests
             boards.LoadDir(dir, log);
             boards.LoadDir(Path.Combine(dir, "missing"), log);
 
-            Assert.Equal(2, boards.Length);
+            Assert.Equal(3, boards.Length);
             Assert.Equal(Path.Combine(dir, "SampleIMU"), boards.Find(BOARD).BaseDir);
             Assert.Contains(log.Lines, l => l.Contains("Broken") && l.Contains("load error"));
 
             var cfgs = new BoardCfgCollection();
             cfgs.Add(new BoardCfg { Id = "good", Info = boards.Find(BOARD) });
             cfgs.Add(new BoardCfg { Id = "bad", Info = boards.Find("Bad Driver") });
+            cfgs.Add(new BoardCfg { Id = "warned", Info = boards.Find("Warned") });
             cfgs.Add(new BoardCfg { Id = "gone", Info = new BoardInfo { Name = "Gone" } });
             cfgs.Save();
             cfgs.Load(boards, log);
 
-            var good = cfgs.Single();
-            Assert.Equal("good", good.Id);
+            Assert.Equal(new[] { "good", "warned" }, cfgs.Select(c => c.Id));
+            var good = cfgs.First();
             Assert.Equal("1.0.0", good.ScriptVersion);
             Assert.Equal(50, good.Settings.ODRSelected);
             Assert.Contains(log.Lines, l => l.StartsWith("Configuration 'bad' skipped: Plugin compile error"));
@@ -248,16 +253,19 @@ namespace NorraTia.Tests
 
                 Assert.True(drv.Put("WOM_CFG", 0x5A));
                 Assert.Equal(0x5A, drv.Get("WOM_CFG"));
-                // A 12-bit field from bit 4 of 0x50 into 0x51; Put writes the other bits as zero.
-                Assert.True(drv.Put("WOM_THR", 0xABC));
-                Assert.Equal(0xABC, drv.Get("WOM_THR"));
-                Assert.Equal(new byte[] { 0xC0, 0xAB }, drv.GetRegData(0x50, 2));
+                // An 8-bit field from bit 4 of 0x50 into 0x51; Put writes the other bits as zero.
+                Assert.True(drv.Put("WOM_THR", 0xAB));
+                Assert.Equal(0xAB, drv.Get("WOM_THR"));
+                Assert.Equal(new byte[] { 0xB0, 0x0A }, drv.GetRegData(0x50, 2));
                 Assert.True(drv.Put("WOM_EN", 1));
                 Assert.Equal(1, drv.Get("WOM_EN"));
                 Assert.InRange(drv.Get("TEMP_OUT").Value, 2300, 2700);
 
                 Assert.False(drv.Put("NO_SUCH_REG", 1));
                 Assert.Null(drv.Get("NO_SUCH_REG"));
+                // Register bits grow on demand; big-endian floats are reordered like integers.
+                Assert.Equal(8, new RegInfo().GetBit(8).pos);
+                Assert.Equal(1.5f, ByteConverter.BE.ToFloat(new byte[] { 0x3F, 0xC0, 0, 0 }));
                 core.BoardDisconnect(cfg);
             }
             finally
@@ -277,6 +285,7 @@ namespace NorraTia.Tests
             Assert.Null(cfg.Drv);
             Assert.False(cfg.IsRunning);
             Assert.Contains("ERROR: Open 'IMU' sensor error", log.Lines);
+            Assert.False(core.doSelfCal());
         }
     }
 }
