@@ -136,7 +136,7 @@ namespace NorraTia
 			{
 				Crc32 md5 = new Crc32();
                 string ans = LAYOUTFILEPREFIX;
-                foreach (byte t in md5.ComputeHash(Encoding.ASCII.GetBytes(sb.ToString())))
+                foreach (byte t in md5.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString())))
                 {
                     // Each hash byte becomes two uppercase hex digits after the prefix. For
                     // example, bytes 0x0A,0xFF give "Layout_0AFF".

@@ -125,10 +125,11 @@ namespace NorraTia {
         /// SelectionChanged and UpdateBoard takes the stored settings only when _cfg is non-null.
         /// The combo is disabled so the board cannot change.
         /// </summary>
-        public void Set(BoardCfg cfg, BoardCfgCollection cfgs) {
+        public void Set(BoardCfg cfg, BoardCfgCollection cfgs, ILogger log) {
             _currentdrv = null;
             _cfgs = cfgs;
             _cfg = cfg;
+            _log = log;
 
             Title = "Edit Sensor Board Settings";
             cComboBoxBoards.Items.Add(_cfg.Info);

@@ -148,7 +148,7 @@ namespace NorraTia
         /// </summary>
         private void findPorts()
         {
-            DevString d = new DevString();
+            DevString d;
 
             cComboBoxSerialPorts.Items.Clear();
             string[] ComDevs = SerialPort.GetPortNames();
@@ -167,7 +167,7 @@ namespace NorraTia
                                 if (usb["Caption"].ToString().Contains(com + ")"))
                                 {
                                     cComboBoxSerialPorts.Items.Add(com);
-                                    d.Name = com;
+                                    d = new DevString() { Name = com };
                                     _devstr.Add(d);
                                     // Each device contributes at most one port.
                                     break;
@@ -256,7 +256,7 @@ namespace NorraTia
                     // without saving.
                     _core.Cfgs.Remove(cfg);
                     ConnectControlCfgWindow wind = new ConnectControlCfgWindow();
-                    wind.Set(cfg, _core.Cfgs);
+                    wind.Set(cfg, _core.Cfgs, _core.Log);
                     // The dialog reports OK through getresult, as in the Add flow.
                     wind.ShowDialog();
                     if (wind.getresult())
@@ -287,6 +287,11 @@ namespace NorraTia
                             int indexGFSR = 0;
                             int indexODR = 0;
                             int k = 0;
+
+                            // Options of a board connected earlier are dropped before filling.
+                            cmbAFSR.Items.Clear();
+                            cmbGFSR.Items.Clear();
+                            cmbODR.Items.Clear();
 
                             // ODR is always shown in this branch. Each FSR combo appears only when
                             // its option list is not null.
@@ -437,6 +442,8 @@ namespace NorraTia
 
         private void CmbAFSR_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Clearing a combo raises its handler with no selection, which is not a value to send.
+            if (cmbAFSR.SelectedItem == null) return;
             foreach (BoardCfg b in _core.Cfgs)
             {
                 // Applied to every running config that supports runtime change, not only the board
@@ -452,6 +459,7 @@ namespace NorraTia
 
         private void CmbGFSR_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (cmbGFSR.SelectedItem == null) return;
             foreach (BoardCfg b in _core.Cfgs)
             {
                 if ((b.Settings.isRunTimeChangeSupported == true) && (b.IsRunning == true))
@@ -463,6 +471,7 @@ namespace NorraTia
 
         private void CmbODR_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (cmbODR.SelectedItem == null) return;
             foreach (BoardCfg b in _core.Cfgs)
             {
                 if ((b.Settings.isRunTimeChangeSupported == true) && (b.IsRunning == true))

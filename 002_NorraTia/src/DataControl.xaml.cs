@@ -74,16 +74,6 @@ namespace NorraTia
             // Spaces become underscores, e.g. "Accel Gyro" gives "Accel_Gyro_log.csv".
             LogFileName = format.Name.Replace(" ", "_") + "_log.csv"; // default log file name
 
-            // Log-only mode hides the table and starts logging at once. It returns before columns,
-            // header text or ItemsSource are set, so fileHeader keeps its initial value.
-            if (format.NoDisplayLogOnly)
-            {
-                cList.Visibility = Visibility.Hidden;
-                _istabledisabled = true;
-                StartLogging();
-                UpdateInterface();
-                return;
-            }
             GridView grid = new GridView();
             cList.View = grid;
             // The first column is always bound to Timestamp; only its header depends on the title.
@@ -106,6 +96,16 @@ namespace NorraTia
                 // ColNames X, Y give "Index,X,Y,".
                 grid.Columns.Add(new GridViewColumn() { Header = format.ColNames[i], DisplayMemberBinding = new Binding("F" + i) });
                 fileHeader = fileHeader + format.ColNames[i] + ",";
+            }
+            // Log-only mode hides the table and starts logging at once, after the header text is
+            // built. It returns before ItemsSource is set, so the hidden table gets no rows.
+            if (format.NoDisplayLogOnly)
+            {
+                cList.Visibility = Visibility.Hidden;
+                _istabledisabled = true;
+                StartLogging();
+                UpdateInterface();
+                return;
             }
             cList.ItemsSource = _sensordata;
         }
@@ -169,6 +169,9 @@ namespace NorraTia
 
         public void OnClosingControl()
         {
+            // The tab is closed for good, so its refresh timer stops with it.
+            _timer.Stop();
+            _timer.Tick -= _timertickevent;
             if (_logfile != null)
             {
                 // Close flushes rows still buffered in the writer.

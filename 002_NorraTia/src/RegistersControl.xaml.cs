@@ -105,6 +105,7 @@ namespace NorraTia
             catch (Exception exc)
             {
                 Log.WriteLine("Open Reg Dump file error:" + exc.Message);
+                if (_regdumpfile != null) _regdumpfile.Close();
                 _regdumpfile = null;
             }
         }

@@ -31,8 +31,8 @@ namespace NorraTia
             set { NotifyPropertyChanged("yawVal"); } 
         }
         public double pitchVal { 
-            get { return _histpitch; }
-            set { _pitch = (-1) * value;  NotifyPropertyChanged("pitchVal"); } }
+            get { return _pitch; }
+            set { _pitch = value;  NotifyPropertyChanged("pitchVal"); } }
         double slope;
         private int _FSRCalculation;
         /// <summary>
@@ -141,7 +141,7 @@ namespace NorraTia
                     // 0, fy = 1, fz = 1 gives atan(1 / 1) = 45 degrees of roll.
                     _roll = Math.Atan(fy / Math.Sqrt(Math.Pow(fx, 2) + Math.Pow(fz, 2))) * 180 / Math.PI;
                     _pitch = Math.Atan((-1 * fx) / Math.Sqrt(Math.Pow(fy, 2) + Math.Pow(fz, 2))) * 180 / Math.PI;
-                    _yaw = Math.Atan((-1 * fz) / Math.Sqrt(Math.Pow(fx, 2) + Math.Pow(fz, 2))) * 180 / Math.PI;
+                    _yaw = Math.Atan((-1 * fz) / Math.Sqrt(Math.Pow(fx, 2) + Math.Pow(fy, 2))) * 180 / Math.PI;
                     // Exponential smoothing with weight 0.2 on the new value. Starting from 0, a
                     // steady 10 gives 2, then 3.6, then 4.88.
                     _histpitch = (0.8 * _histpitch) + (0.2 * _pitch);
@@ -171,7 +171,7 @@ namespace NorraTia
                     z = (double)(z * Math.PI / 180);
                     _roll = Math.Atan(data.F1 / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
                     _pitch = Math.Atan((-1 * data.F0) / Math.Sqrt(Math.Pow(data.F1, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
-                    _yaw = Math.Atan((-1 * data.F2) / Math.Sqrt(Math.Pow(data.F1, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
+                    _yaw = Math.Atan((-1 * data.F2) / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F1, 2))) * 180 / Math.PI;
 
                     _histpitch = (0.8 * _histpitch) + (0.2 * _pitch);
                     _histroll = (0.8 * _histroll) + (0.2 * _roll);
