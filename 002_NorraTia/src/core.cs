@@ -297,14 +297,20 @@ namespace NorraTia
         /// </summary>
         public void BoardDisconnect(BoardCfg cfg)
         {
+            //added to check if someone accidentally closes FW windows prior to closing the Sensor GUI.
+            if (_dll.IsRunning == false)
+            {
+                // The link is gone, so the sensor cannot be closed; the board is only marked closed.
+                cfg.IsRunning = false;
+                cfg.Drv = null;
+                return;
+            }
             if (cfg.Drv == null)
                 return;
 
             // The id is kept because Drv is set to null before the log line.
             int iSensorId = cfg.Drv.SensorId;
-            //added to check if someone accidentally closes FW windows prior to closing the Sensor GUI.
-            if (_dll.IsRunning)
-                _dll.CloseSensorEx(cfg.Drv.SensorId);
+            _dll.CloseSensorEx(cfg.Drv.SensorId);
             cfg.Drv.Close();
             cfg.IsRunning = false;
             cfg.Drv = null;
