@@ -137,10 +137,11 @@ namespace NorraTia
 
         public void Put(byte[] newdata, int size)
         {
-            // Discards the oldest bytes first: with Index 6, size 5 and Length 9, 2 are dropped.
-            if (Index + size > Data.Length)
+            // Discards the oldest bytes first, down to the capped Data.Length - 1: with Index 6,
+            // size 5 and Length 9, 3 are dropped.
+            if (Index + size > Data.Length - 1)
             {
-                Get(null, 0, Index + size - Data.Length);
+                Get(null, 0, Index + size - (Data.Length - 1));
             }
 
             lock (Data)

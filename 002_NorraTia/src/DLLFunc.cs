@@ -140,8 +140,8 @@ namespace NorraTia
             }
         }
         /// <summary>
-        /// Only string, integral and floating values are supported. Any other type throws,
-        /// including from the StrValue getter.
+        /// Only string, integral, boolean and floating values are supported. Any other type
+        /// throws, including from the StrValue getter.
         /// </summary>
         private static string ObjectToString(object obj, ParamStyle style)
         {
@@ -152,8 +152,10 @@ namespace NorraTia
                     return string.Format("0x{0:X}", obj);
                 else
                     return obj.ToString();
+            if (obj is bool)
+                return obj.ToString();
             if (obj is float || obj is double)
-                return string.Format("{0:0.000}", obj);
+                return string.Format("{0:R}", obj);
             throw new NotImplementedException();
         }
         private static object StringToObject(object str, Type type)
@@ -231,9 +233,8 @@ namespace NorraTia
             XmlSerializer mySerializer = new XmlSerializer(typeof(DLLFunc[]));
 
             DLLFunc[] rez;
-            FileStream myFileStream = System.IO.File.Open(filename, System.IO.FileMode.Open);
-            rez = mySerializer.Deserialize(myFileStream) as DLLFunc[];
-            myFileStream.Close();
+            using (FileStream myFileStream = System.IO.File.Open(filename, System.IO.FileMode.Open))
+                rez = mySerializer.Deserialize(myFileStream) as DLLFunc[];
             Data = rez;
             // Parent is not serialized, so it has to be restored here. Without it, FileName
             // parameters would not resolve against the script directory.
@@ -244,10 +245,8 @@ namespace NorraTia
         public void SaveAs(string filename)
         {
             XmlSerializer mySerializer = new XmlSerializer(typeof(DLLFunc[]));
-            FileStream myFileStream = System.IO.File.Open(filename, System.IO.FileMode.Create);
-
-            mySerializer.Serialize(myFileStream, Data);
-            myFileStream.Close();
+            using (FileStream myFileStream = System.IO.File.Open(filename, System.IO.FileMode.Create))
+                mySerializer.Serialize(myFileStream, Data);
             // After saving under a new path, relative file names resolve against the new
             // directory.
             UpdateParentValues();
@@ -437,11 +436,11 @@ namespace NorraTia
         public void Error(string text)
         {
             ErrorMessage = text;
-            Finished.Set();
-            Started.Set();
             IsError = true;
             Result = null;
             IsProcessed = true;
+            Finished.Set();
+            Started.Set();
             Status = FncStatus.Error;
         }
         public void Done(object result)

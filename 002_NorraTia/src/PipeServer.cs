@@ -55,6 +55,7 @@ namespace NorraTia
             }
             _isopened = true;
             _isconnected = false;
+            _isneedtoclose = false;
             _opened = new ManualResetEvent(false);
             _needtostop = new ManualResetEvent(false);
             _stopped = new ManualResetEvent(false);
@@ -82,14 +83,14 @@ namespace NorraTia
         public bool WaitInput(int size, int timeout)
         {
             // Resetting before the size check means a Set from the worker after the check is still
-            // seen. Returns false when a stop has been requested.
+            // seen. Returns false when a stop has been requested or the timeout expires.
             _input.Reset();
             _inputthreshold = size;
             if (_read.ResultSize >= size)
             {
                 return true;
             }
-            return (WaitHandle.WaitAny(new WaitHandle[] { _needtostop, _input }, timeout) != 0);
+            return (WaitHandle.WaitAny(new WaitHandle[] { _needtostop, _input }, timeout) == 1);
         }
 
         private void Run()
@@ -330,10 +331,17 @@ namespace NorraTia
             int resultsize = b.ResultSize;
             b.Clear(0);
             // Flushed only after the worker reports the operation done, and only while a client is
-            // still connected.
-            if ((_pipe != null) && (_pipe.IsConnected))
+            // still connected. The worker may close the pipe meanwhile, so it is read once.
+            NamedPipeServerStream pipe = _pipe;
+            try
             {
-                _pipe.Flush();
+                if ((pipe != null) && (pipe.IsConnected))
+                {
+                    pipe.Flush();
+                }
+            }
+            catch (ObjectDisposedException)
+            {
             }
             return resultsize;
         }

@@ -172,7 +172,7 @@ namespace NorraTia
                                 {
                                     // A style such as "@X" resolves to the type "NorraTia.X" in
                                     // this assembly.
-                                    fnc.Parameters[i].EnumType = _thisassembly.GetType("NorraTia." + desc.ParamStyle[i].Substring("@".Length));
+                                    fnc.Parameters[i].EnumType = _thisassembly.GetType("NorraTia." + desc.ParamStyle[i].Substring("@".Length), true);
                                     fnc.Parameters[i].Style = ParamStyle.Enum;
                                 }
                                 catch
@@ -200,8 +200,8 @@ namespace NorraTia
         }
         public DLLFunc Run(DLLFunc fnc)
         {
-            _data.Enqueue(fnc);
             fnc.Status = DLLFunc.FncStatus.Waiting;
+            _data.Enqueue(fnc);
             return fnc;
         }
         #endregion
@@ -278,7 +278,11 @@ namespace NorraTia
                 // The library is initialised on the calling thread before the worker starts, so
                 // the worker never dequeues a call against an uninitialised library.
                 if (!InitDLL())
+                {
+                    _gtpipe.Close();
+                    _thread = null;
                     throw new Exception("Tools DLL Init error");
+                }
                 _thread.Start();
                 // StartThread returns only after the worker has signalled that it is running.
                 _threadstarted.WaitOne();
@@ -424,6 +428,8 @@ namespace NorraTia
             // a second call.
             FinitDLL();
             _gtpipe.Close();
+            _threadstarted.Close();
+            _threadstopped.Close();
             _thread = null;
         }
         #endregion

@@ -264,5 +264,24 @@ namespace NorraTia.Tests
             Assert.Equal(0, again.Result);
             Assert.True(Dll.IsRunning);
         }
+
+        [Fact]
+        public void A_bool_script_parameter_reads_as_text()
+        {
+            Assert.Equal("True", new Param("true") { ParamType = typeof(bool) }.StrValue);
+        }
+
+        [Fact]
+        public void Output_pipe_times_out_without_input_and_serves_again_after_a_reopen()
+        {
+            var pipe = new PipeServer("NorraTiaTest" + Guid.NewGuid().ToString("N"), new ListLogger(), null);
+            pipe.Open();
+            Assert.False(pipe.WaitInput(1, 50));
+            pipe.Close();
+
+            pipe.Open();
+            Assert.True(pipe.IsOpen);
+            pipe.Close();
+        }
     }
 }
