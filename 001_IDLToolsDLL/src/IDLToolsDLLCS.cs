@@ -47,8 +47,8 @@ namespace IDLToolsDLL
             GCHandle gcHandle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
             packetobj.packet_RspEnableDataBuf = (IDLPRSP_ENABLEDATABUF)Marshal.PtrToStructure(gcHandle.AddrOfPinnedObject(), typeof(IDLPRSP_ENABLEDATABUF));
             gcHandle.Free();
-            // A failed check still returns OK, so callers cannot tell a rejected response from
-            // success by the return value alone.
+            // A failed check returns OK, whose value 0 callers read as failure, as they do a
+            // device result of 0.
             if (packetobj.Check((byte)DLLPacketId.PACKETID_REQ_ENABLEDATABUF))
             {
                 return packetobj.packet_RspEnableDataBuf.result;
@@ -65,9 +65,7 @@ namespace IDLToolsDLL
             packetobj.packet_ReqDisableDataBuf.header.size1 = 0;
             packetobj.packet_ReqDisableDataBuf.header.packetid = (byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF;
             packetobj.packet_ReqDisableDataBuf.sensorid = (byte)sensorid;
-            // Only the header size is declared here, not the whole request struct, so the sensor
-            // id byte falls outside the stated length.
-            packetobj.packet_ReqDisableDataBuf.header.size = (byte)(Marshal.SizeOf(packetobj.packet_ReqDisableDataBuf.header));
+            packetobj.packet_ReqDisableDataBuf.header.size = (byte)(Marshal.SizeOf(packetobj.packet_ReqDisableDataBuf));
             var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF, packetobj), 0, (int)packetobj.packet_ReqDisableDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspDisableDataBuf));
             GCHandle gcHandle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
             packetobj.packet_RspDisableDataBuf = (IDLPRSP_DISABLEDATABUF)Marshal.PtrToStructure(gcHandle.AddrOfPinnedObject(), typeof(IDLPRSP_DISABLEDATABUF));

@@ -11,6 +11,7 @@ namespace IDLToolsDLL
         static SerialPort COMPort;
         static System.Timers.Timer _timer;
         static int sz2, sz, bytes;
+        static volatile byte[] timerdata;
 
         public Boolean Finit()
         {
@@ -100,12 +101,13 @@ namespace IDLToolsDLL
                 // 2 bytes remain to read.
                 sz = hdr[0] | (hdr[1] << 8);
                 sz2 = sz - 2;
+                timerdata = null;
                 _timer.Start();
-               // Spins until the full remainder is buffered; the timer is the only other thing
-               // that runs while this loop waits.
+               // Spins until the full remainder is buffered, or until the timer has fired and read
+               // what had arrived, which is then returned as the packet.
                while ((bytes = p.BytesToRead) < sz2)
                 {                  
-
+                    if (timerdata != null) return timerdata;
                 }
                 _timer.Stop();
                 var data = new byte[sz];
@@ -129,13 +131,14 @@ namespace IDLToolsDLL
         {
             _timer.Stop();
             // The remainder is shortened to whatever had arrived, and the length is rebuilt from
-            // that count.
-            sz2 = bytes;
-            sz = sz2+2;
+            // that count; both are kept in locals so the waiting loop's sizes stay as they are.
+            int sz2 = bytes;
+            int sz = sz2+2;
             byte[] data = new byte[sz];
             int ii = COMPort.Read(data, 2, sz2);
             data[0] = (byte)(sz & 0xFF);          
             data[1] = (byte)((sz & 0xFF00) >>8);
+            timerdata = data;
         }
      
         public byte[] Write(byte[] data, int val, int len, int expectlen)

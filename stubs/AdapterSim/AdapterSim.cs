@@ -214,7 +214,7 @@ namespace AdapterSim
                 }
 
                 case 0x0B:
-                    return Disable(frame);
+                    return Reply(id, sensorid, Flag(sensor != null && sensor.DisableBuffer()));
 
                 case 0x0D:
                 {
@@ -265,24 +265,6 @@ namespace AdapterSim
                 }
             }
             return 0;
-        }
-
-        private byte[] Disable(byte[] frame)
-        {
-            // The library sends this request as the 3-byte header only, so with no sensor id every
-            // enabled buffer is stopped; the reply names the last one stopped.
-            byte sensorid = 0;
-            bool any = false;
-            foreach (KeyValuePair<int, Sensor> entry in _sensors)
-            {
-                bool named = frame.Length < 4 || entry.Key == frame[3];
-                if (named && entry.Value.DisableBuffer())
-                {
-                    sensorid = (byte)entry.Key;
-                    any = true;
-                }
-            }
-            return Reply(frame[2], sensorid, Flag(any));
         }
 
         private byte[] ReadPower(byte sensorid)

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using IDLToolsDLL;
 using Xunit;
 
@@ -36,9 +38,11 @@ namespace NorraTia.Tests
         private const int DataFirst = 0x20;
         private const int Odr100Hz = 0x30;
         private static readonly ToolsDLL Dll = ToolsDLL.Instance;
+        private readonly AdapterLink _link;
 
         public LibraryTests(AdapterLink link, LibraryLink own)
         {
+            _link = link;
             if (!Dll.IsRunning)
             {
                 Dll.Open(link.Port, 921600, new ListLogger(), null);
@@ -238,6 +242,21 @@ namespace NorraTia.Tests
             Assert.True(packet.Check(0x0D));
 
             Assert.False(packet.Check(0x7F));
+        }
+
+        [Fact]
+        public void A_reply_cut_short_is_returned_as_far_as_it_came_when_the_timer_fires()
+        {
+            // The stand-in leaves id 0x7F unanswered; the test answers on its end of the link
+            // with 3 of the 8 bytes after the length that the header claims.
+            Task<byte[]> reply = Task.Run(() => new PortComm().Write(new byte[] { 3, 0, 0x7F }, 0, 3, 10));
+            Thread.Sleep(50);
+            using (var sim = new FileStream(Path.Combine(_link.WorkDir, "ttyB"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+            {
+                sim.Write(new byte[] { 10, 0, 0x7F, 1, 2 }, 0, 5);
+            }
+            Assert.True(reply.Wait(15000));
+            Assert.Equal(new byte[] { 5, 0, 0x7F, 1, 2 }, reply.Result);
         }
 
         [Fact]
