@@ -250,7 +250,7 @@ namespace NorraTia.Tests
             // The stand-in leaves id 0x7F unanswered; the test answers on its end of the link
             // with 3 of the 8 bytes after the length that the header claims.
             Task<byte[]> reply = Task.Run(() => new PortComm().Write(new byte[] { 3, 0, 0x7F }, 0, 3, 10));
-            Thread.Sleep(50);
+            Thread.Sleep(20);
             using (var sim = new FileStream(Path.Combine(_link.WorkDir, "ttyB"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
             {
                 sim.Write(new byte[] { 10, 0, 0x7F, 1, 2 }, 0, 5);
