@@ -25,7 +25,7 @@ namespace NorraTia.Tests
         {
             WorkDir = Path.Combine(Path.GetTempPath(), "norratia-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkDir);
-            CopyDir(Path.Combine(Root, "002_NorraTia", "data"), Path.Combine(WorkDir, "data"));
+            CopyDir(Path.Combine(Root, "NorraTia", "data"), Path.Combine(WorkDir, "data"));
             Environment.CurrentDirectory = WorkDir;
             string system = typeof(Uri).Assembly.Location;
             Process.Start("ln", "-s \"" + system + "\" \"" + Path.Combine(WorkDir, "system.dll") + "\"").WaitForExit();
