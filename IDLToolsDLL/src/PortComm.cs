@@ -10,7 +10,7 @@ namespace IDLToolsDLL
     {
         static SerialPort COMPort;
         static System.Timers.Timer _timer;
-        static int sz2, sz, bytes;
+        static int remainder, sz, available;
         static volatile byte[] timerdata;
 
         public Boolean Finit()
@@ -80,7 +80,7 @@ namespace IDLToolsDLL
                 var c = 0;
                 // Waits until at least three bytes, the length and id, have arrived; after 100000
                 // polling rounds null is returned.
-                while ((bytes = p.BytesToRead) < 3)
+                while ((available = p.BytesToRead) < 3)
                 {
                     c++;
 
@@ -100,18 +100,18 @@ namespace IDLToolsDLL
                 // The two length bytes are little-endian and count themselves, so only size minus
                 // 2 bytes remain to read.
                 sz = hdr[0] | (hdr[1] << 8);
-                sz2 = sz - 2;
+                remainder = sz - 2;
                 timerdata = null;
                 _timer.Start();
                // Spins until the full remainder is buffered, or until the timer has fired and read
                // what had arrived, which is then returned as the packet.
-               while ((bytes = p.BytesToRead) < sz2)
+               while ((available = p.BytesToRead) < remainder)
                 {                  
                     if (timerdata != null) return timerdata;
                 }
                 _timer.Stop();
                 var data = new byte[sz];
-                int ii = p.Read(data, 2, sz2);
+                int ii = p.Read(data, 2, remainder);
                 // The length bytes are put back in front so callers parse the packet from offset
                 // 0.
                 data[0] = hdr[0];
@@ -132,10 +132,10 @@ namespace IDLToolsDLL
             _timer.Stop();
             // The remainder is shortened to whatever had arrived, and the length is rebuilt from
             // that count; both are kept in locals so the waiting loop's sizes stay as they are.
-            int sz2 = bytes;
-            int sz = sz2+2;
+            int remainder = available;
+            int sz = remainder+2;
             byte[] data = new byte[sz];
-            int ii = COMPort.Read(data, 2, sz2);
+            int ii = COMPort.Read(data, 2, remainder);
             data[0] = (byte)(sz & 0xFF);          
             data[1] = (byte)((sz & 0xFF00) >>8);
             timerdata = data;
@@ -144,7 +144,7 @@ namespace IDLToolsDLL
         public byte[] Write(byte[] data, int val, int len, int expectlen)
         {
           
-            byte[] wDat = new byte[3];
+            byte[] emptyReply = new byte[3];
             try
             {
                 // Both buffers are discarded first so stale bytes from an earlier exchange are not
@@ -159,9 +159,9 @@ namespace IDLToolsDLL
             {
                 // Any exception returns a two-byte-length zero stub, which callers read as a
                 // zero-size packet.
-                wDat[0] = 0x00;
-                wDat[1] = 0x00;
-                return wDat;
+                emptyReply[0] = 0x00;
+                emptyReply[1] = 0x00;
+                return emptyReply;
             }
         }
 
