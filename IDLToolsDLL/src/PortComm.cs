@@ -174,8 +174,7 @@ namespace IDLToolsDLL
         }
         public static IDLPacket fromBytes(byte[] arr)
         {
-            IDLPacket obj = new IDLPacket();
-            return obj.ArrToObj(arr);
+            return new IDLPacket().ArrToObj(arr);
         }
     }
 
