@@ -41,7 +41,7 @@ namespace IDLToolsDLL
             // The header size covers the fixed request struct plus the trailing register bytes and
             // is cast to a byte, so the whole request must stay under 256 bytes.
             packetobj.packet_ReqEnableDataBuf.header.size = (byte)(Marshal.SizeOf(packetobj.packet_ReqEnableDataBuf) + data.Length);
-            var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_ENABLEDATABUF, packetobj), 0, (int)packetobj.packet_ReqEnableDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspEnableDataBuf));
+            var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_ENABLEDATABUF, packetobj), 0, packetobj.packet_ReqEnableDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspEnableDataBuf));
             // The response array is pinned so its address stays fixed while it is marshalled into
             // the response struct; the handle is freed right after.
             GCHandle gcHandle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
@@ -66,14 +66,14 @@ namespace IDLToolsDLL
             packetobj.packet_ReqDisableDataBuf.header.packetid = (byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF;
             packetobj.packet_ReqDisableDataBuf.sensorid = (byte)sensorid;
             packetobj.packet_ReqDisableDataBuf.header.size = (byte)(Marshal.SizeOf(packetobj.packet_ReqDisableDataBuf));
-            var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF, packetobj), 0, (int)packetobj.packet_ReqDisableDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspDisableDataBuf));
+            var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF, packetobj), 0, packetobj.packet_ReqDisableDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspDisableDataBuf));
             GCHandle gcHandle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
             packetobj.packet_RspDisableDataBuf = (IDLPRSP_DISABLEDATABUF)Marshal.PtrToStructure(gcHandle.AddrOfPinnedObject(), typeof(IDLPRSP_DISABLEDATABUF));
             gcHandle.Free();
             if (packetobj.Check((byte)DLLPacketId.PACKETID_REQ_DISABLEDATABUF))
             {
                 // Assigning to the by-value parameter has no effect outside this method.
-                sensorid = (byte)packetobj.packet_RspDisableDataBuf.sensorid;
+                sensorid = packetobj.packet_RspDisableDataBuf.sensorid;
                 return true;
             }
             else
@@ -95,7 +95,7 @@ namespace IDLToolsDLL
                 var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_GETDATABUF, packetobj), 0, packetobj.packet_ReqGetDataBuf.header.size, Marshal.SizeOf(packetobj.packet_RspGetDataBuf));
                 // The first two response bytes are the total packet length, little-endian; for
                 // example 0x0A, 0x00 means 10 bytes including these two.
-                var packetsize = ((int)byteArray[0] | (int)((uint)byteArray[1] << 8));
+                var packetsize = (byteArray[0] | (byteArray[1] << 8));
                 // The declared size must fit the caller's buffer and the id byte must echo the
                 // request, otherwise nothing is copied and false is returned.
                 if ((packetsize <= input_size) && (byteArray[((int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_ID)] == (byte)DLLPacketId.PACKETID_REQ_GETDATABUF))
@@ -182,7 +182,7 @@ namespace IDLToolsDLL
             packetobj.packet_ReqRawRead.stride = 1;
             packetobj.packet_ReqRawRead.size = (byte)size;
             var byteArray = portcomm.Write(portcomm.getBytes((byte)DLLPacketId.PACKETID_REQ_RAWREAD, packetobj), 0, packetobj.packet_ReqRawRead.header.size, Marshal.SizeOf(packetobj.packet_RspRawRead));
-            var packetsize = ((int)byteArray[0] | (int)((uint)byteArray[1] << 8));
+            var packetsize = (byteArray[0] | (byteArray[1] << 8));
             // The declared size must exceed the requested count and the echoed id must match
             // before any bytes are taken from the response.
             if ((packetsize > size) && (byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_ID] == (byte)DLLPacketId.PACKETID_REQ_RAWREAD))
@@ -273,7 +273,7 @@ namespace IDLToolsDLL
             gcHandle.Free();
             // Size is read through the header index enum here, while the other readers use raw
             // offsets 0 and 1.
-            var packetsize = ((int)byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_SIZE1] | (int)((uint)byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_SIZE2] << 8));
+            var packetsize = (byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_SIZE1] | (byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_SIZE2] << 8));
             if ((packetsize > size) && (byteArray[(int)IDLP_HEADER_INDEX.IDL_PACKET_HEADER_ID] == (byte)DLLPacketId.PACKETID_REQ_MULREGREAD))
             {
                 // Same layout as the raw read: 7 leading bytes, so the declared size must equal
@@ -404,7 +404,7 @@ namespace IDLToolsDLL
             if (packetobj.Check((byte)DLLPacketId.PACKETID_REQ_OTP))
             {
                 // This assignment only changes the local copy of the parameter.
-                sensorid =(byte) packetobj.packet_RspSetOtp.sensorid;
+                sensorid = packetobj.packet_RspSetOtp.sensorid;
               
               
                 otp = packetobj.packet_RspSetOtp.vals.ToArray();
@@ -449,9 +449,9 @@ namespace IDLToolsDLL
 
         public Nullable<int> Get(DLLParamId paramid)
         {
-            switch ((int)paramid)
+            switch (paramid)
             {
-                case (int)DLLParamId.FWVERSION:
+                case DLLParamId.FWVERSION:
                     IDLPacket packetobj = new IDLPacket();
                     packetobj.packet_ReqFWVersion.header.size = (byte)Marshal.SizeOf(typeof(IDLPREQ_FWVERSION));
                     packetobj.packet_ReqFWVersion.header.size1 = 0;
@@ -464,7 +464,7 @@ namespace IDLToolsDLL
                     {
                         // The version packs into one int as major, minor and build bytes: 1.2.3
                         // becomes 0x010203.
-                        return (((int)packetobj.packet_RspFWVersion.major & 0xFF) << 16) | (((int)packetobj.packet_RspFWVersion.minor & 0xFF) << 8) | ((int)packetobj.packet_RspFWVersion.build & 0xFF);
+                        return ((packetobj.packet_RspFWVersion.major & 0xFF) << 16) | ((packetobj.packet_RspFWVersion.minor & 0xFF) << 8) | (packetobj.packet_RspFWVersion.build & 0xFF);
                     }
                     // A failed firmware query returns the NOTSUPPORTED code, the same value as an
                     // unknown parameter id.
@@ -475,9 +475,9 @@ namespace IDLToolsDLL
 
         public bool Set(DLLParamId paramid)
         {
-            switch ((int)paramid)
+            switch (paramid)
             {
-                case (int)DLLParamId.RESET:
+                case DLLParamId.RESET:
                     IDLPacket packetobj = new IDLPacket();
                     packetobj.packet_ReqReset.header.size = (byte)Marshal.SizeOf(typeof(IDLPREQ_RESET));
                     packetobj.packet_ReqReset.header.size1 = 0;
@@ -508,7 +508,7 @@ namespace IDLToolsDLL
             if (packetobj.Check((byte)DLLPacketId.PACKETID_REQ_OPENSENSOR))
             {
                 // Only the low byte of the returned sensor id is kept.
-                sensorid = (byte)packetobj.packet_RspOpenSensor.sensorid;
+                sensorid = packetobj.packet_RspOpenSensor.sensorid;
                 return true;
             }
             else
