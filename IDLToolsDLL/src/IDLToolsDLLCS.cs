@@ -78,7 +78,7 @@ namespace IDLToolsDLL
             }
             else
             {
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
         }
@@ -412,7 +412,7 @@ namespace IDLToolsDLL
             }
             else
             {
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 
             }
             return otp;
@@ -514,7 +514,7 @@ namespace IDLToolsDLL
             else
             {
                 // Zero is the failure id, matching SENSORIDERROR.
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
         }
@@ -542,7 +542,7 @@ namespace IDLToolsDLL
             }
             else
             {
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
         }
