@@ -136,7 +136,7 @@ namespace NorraTia
             private bool _specialModeSupported;
             private bool _isRunTimeChangeSupported;
             private bool _isGen2PressureSensor;
-            private int _i2caddress1=0xffff;
+            private int _i2caddress1=I2CADDRESS1NOTSET;
             private bool _diffModeSupported = true;
             private bool _boardLocationSupported = true;
 
@@ -707,9 +707,9 @@ namespace NorraTia
             // example 12 bits at offset 0 gives 2 bytes, 8 bits at offset 4 gives 2, 40 bits gives 4.
             regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
-            if(regsize > 4)
+            if(regsize > RegsDB.MAXBYTESPERREG)
             {
-                regsize = 4;
+                regsize = RegsDB.MAXBYTESPERREG;
             }
 
             // A byte-aligned field is written directly. An 8-bit field takes the single-byte path.
@@ -795,9 +795,9 @@ namespace NorraTia
             // Same sizing as Put: ceil((bitoffset + bitsize)/8), capped at 4 bytes.
             regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
-            if(regsize > 4)
+            if(regsize > RegsDB.MAXBYTESPERREG)
             {
-                regsize = 4;
+                regsize = RegsDB.MAXBYTESPERREG;
             }
 
             if(bitoffset==0 && bitsize % 8 == 0)
