@@ -434,8 +434,7 @@ namespace NorraTia
              public override string ToString()
              {
                  Dictionary<string, string> d = new Dictionary<string, string>();
-                 var pi = GetProperties();
-                 foreach(var p in pi)
+                 foreach(var p in GetProperties())
                  {
                      object o;
                      if(Get(p, out o))
@@ -444,8 +443,7 @@ namespace NorraTia
                      }
                  }
 
-                 string r = SettingsDB.Pack(d, SPLITVAL, SPLITVAR);
-                 return r;
+                 return SettingsDB.Pack(d, SPLITVAL, SPLITVAR);
              }
             #endregion
         }
@@ -720,7 +718,7 @@ namespace NorraTia
                     return PutRegByte(regaddr, (byte)value);
                 }
 
-                var bytesVal = _bc.ToByte((long)value, regsize);
+                var bytesVal = _bc.ToByte(value, regsize);
                 if (!PutRegData(regaddr, bytesVal, 0, regsize))
                 {
                     return false;

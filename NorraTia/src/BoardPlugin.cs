@@ -61,8 +61,7 @@ namespace NorraTia
 			VersionAttribute ver = ClassType.GetCustomAttributes(typeof(VersionAttribute), true).Cast<VersionAttribute>().FirstOrDefault();
 
 			// The class needs a public parameterless constructor.
-			Object obj = Activator.CreateInstance(ClassType, null);
-            BoardBase b = obj as BoardBase;
+			BoardBase b = Activator.CreateInstance(ClassType, null) as BoardBase;
             if (b != null)
             {
                 log.WriteLine("Using class '" + classname + "' from " + classid);
