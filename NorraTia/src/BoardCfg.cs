@@ -84,14 +84,14 @@ namespace NorraTia
                 return;
             }
 
-            BoardBase.SettingsBase s1 = this.Drv.GetSettings();
-            BoardBase.SettingsBase s2 = this.Settings;
-            foreach (var p in s1.GetProperties())
+            BoardBase.SettingsBase dst = this.Drv.GetSettings();
+            BoardBase.SettingsBase src = this.Settings;
+            foreach (var p in dst.GetProperties())
             {
                 object val;
-                if (s2.Get(p, out val))
+                if (src.Get(p, out val))
                 {
-                    s1.Set(p, val);
+                    dst.Set(p, val);
                 }
             }
         }

@@ -146,15 +146,15 @@ namespace NorraTia
             else
                 return fncname.Substring(QUICKRUNPROCPREFIX.Length);
         }
-        private void Fill(object obj)
+        private void Fill(object parent)
         {
             // GetMethods returns only public methods, inherited ones included. Each match must fit
             // the QuickRunProc signature, or CreateDelegate throws and the constructor fails.
-            System.Reflection.MethodInfo[] miarray = obj.GetType().GetMethods().Where(m => m.Name.StartsWith(QUICKRUNPROCPREFIX)).ToArray();
+            System.Reflection.MethodInfo[] miarray = parent.GetType().GetMethods().Where(m => m.Name.StartsWith(QUICKRUNPROCPREFIX)).ToArray();
             foreach (System.Reflection.MethodInfo mi in miarray)
             {
                 DescriptionAttribute da = mi.GetCustomAttributes(typeof(DescriptionAttribute), true).Cast<DescriptionAttribute>().FirstOrDefault();
-                QuickRunProc proc = System.Delegate.CreateDelegate(typeof(QuickRunProc), obj, mi.Name) as QuickRunProc;
+                QuickRunProc proc = System.Delegate.CreateDelegate(typeof(QuickRunProc), parent, mi.Name) as QuickRunProc;
                 // Without a DescriptionAttribute the description falls back to the display name.
                 _qrunproclist.Add(new Info { Proc = proc, Description = da == null ? CreateName(mi.Name) : da.Text, Name = CreateName(mi.Name) });
             }
