@@ -136,7 +136,7 @@ namespace NorraTia
             private bool _specialModeSupported;
             private bool _isRunTimeChangeSupported;
             private bool _isGen2PressureSensor;
-            private int _i2caddress1=0xffff;
+            private int _i2caddress1=I2CADDRESS1NOTSET;
             private bool _diffModeSupported = true;
             private bool _boardLocationSupported = true;
 
@@ -434,8 +434,7 @@ namespace NorraTia
              public override string ToString()
              {
                  Dictionary<string, string> d = new Dictionary<string, string>();
-                 var pi = GetProperties();
-                 foreach(var p in pi)
+                 foreach(var p in GetProperties())
                  {
                      object o;
                      if(Get(p, out o))
@@ -444,8 +443,7 @@ namespace NorraTia
                      }
                  }
 
-                 string r = SettingsDB.Pack(d, SPLITVAL, SPLITVAR);
-                 return r;
+                 return SettingsDB.Pack(d, SPLITVAL, SPLITVAR);
              }
             #endregion
         }
@@ -707,9 +705,9 @@ namespace NorraTia
             // example 12 bits at offset 0 gives 2 bytes, 8 bits at offset 4 gives 2, 40 bits gives 4.
             regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
-            if(regsize > 4)
+            if(regsize > RegsDB.MAXBYTESPERREG)
             {
-                regsize = 4;
+                regsize = RegsDB.MAXBYTESPERREG;
             }
 
             // A byte-aligned field is written directly. An 8-bit field takes the single-byte path.
@@ -720,7 +718,7 @@ namespace NorraTia
                     return PutRegByte(regaddr, (byte)value);
                 }
 
-                var bytesVal = _bc.ToByte((long)value, regsize);
+                var bytesVal = _bc.ToByte(value, regsize);
                 if (!PutRegData(regaddr, bytesVal, 0, regsize))
                 {
                     return false;
@@ -795,9 +793,9 @@ namespace NorraTia
             // Same sizing as Put: ceil((bitoffset + bitsize)/8), capped at 4 bytes.
             regsize = (bitoffset + bitsize)/8 + ((bitoffset + bitsize) %8 == 0 ? 0 : 1);
             
-            if(regsize > 4)
+            if(regsize > RegsDB.MAXBYTESPERREG)
             {
-                regsize = 4;
+                regsize = RegsDB.MAXBYTESPERREG;
             }
 
             if(bitoffset==0 && bitsize % 8 == 0)
