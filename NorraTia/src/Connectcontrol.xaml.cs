@@ -219,7 +219,7 @@ namespace NorraTia
             // Save only when the caller changed the collection.
             if (issave) _core.Cfgs.Save();
         }
-        public void BoardAction(BoardCfgControl.UpdateBoardCfgControlAction a, BoardCfg cfg)
+        public void BoardAction(BoardCfgControl.UpdateBoardCfgControlAction action, BoardCfg cfg)
         {
             BoardCfgControl controlToModify=null;
 
@@ -230,13 +230,13 @@ namespace NorraTia
                 _core.Log.WriteLine("Board '" + cfg.Id + "' not found in the list");
                 return;
             }
-            UpdateBoardCfgControlProc(controlToModify, a, cfg);
+            UpdateBoardCfgControlProc(controlToModify, action, cfg);
         }
 
         // UI events
-        private void UpdateBoardCfgControlProc(BoardCfgControl sender, BoardCfgControl.UpdateBoardCfgControlAction a, BoardCfg cfg)
+        private void UpdateBoardCfgControlProc(BoardCfgControl sender, BoardCfgControl.UpdateBoardCfgControlAction action, BoardCfg cfg)
         {
-            switch (a)
+            switch (action)
             {
                 case BoardCfgControl.UpdateBoardCfgControlAction.Delete:
                     // A board with a driver is stopped and disconnected through the same toggle
