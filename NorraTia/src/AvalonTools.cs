@@ -26,9 +26,9 @@ namespace NorraTia
         LayoutDocumentPane documentPane;
         LayoutAnchorable startTab;
 
-        public AvalonTools(DockingManager m,LayoutDocumentPane dp)
+        public AvalonTools(DockingManager dock,LayoutDocumentPane dp)
         {
-            _dock = m;
+            _dock = dock;
             documentPane = dp;
         }
         /// <summary>
@@ -37,21 +37,21 @@ namespace NorraTia
         /// </summary>
         public LayoutContent FindLayoutContent(string contentid)
         {
-            foreach (LayoutContent a in _dock.Layout.Descendents().OfType<LayoutContent>())
+            foreach (LayoutContent content in _dock.Layout.Descendents().OfType<LayoutContent>())
             {
-                if (a.ContentId == contentid)
+                if (content.ContentId == contentid)
                 {
-                    return a;
+                    return content;
                 }
             }
             return null;
         }
                                                
-        public void SetStartTab(LayoutAnchorable l)
+        public void SetStartTab(LayoutAnchorable tab)
         {
-            startTab = l;
+            startTab = tab;
         }
-        public void AddOnTheSameLevel(LayoutAnchorable d)
+        public void AddOnTheSameLevel(LayoutAnchorable tab)
         {
             var pane = documentPane;
             // The start tab is taken out whenever a tab is added, so it does not stay beside real
@@ -59,7 +59,7 @@ namespace NorraTia
             pane.Children.Remove(startTab);
             if (pane != null)
             {
-                pane.Children.Add(d);
+                pane.Children.Add(tab);
             }
         }
         /// <summary>
@@ -124,9 +124,9 @@ namespace NorraTia
             // matter, and positions and sizes are ignored, so arrangements with the same tabs
             // share one file.
             List<string> idlist = new List<string>();
-            foreach (LayoutContent a in _dock.Layout.Descendents().OfType<LayoutContent>())
+            foreach (LayoutContent content in _dock.Layout.Descendents().OfType<LayoutContent>())
             {
-                idlist.Add(a.ContentId);
+                idlist.Add(content.ContentId);
             }
             StringBuilder sb = new StringBuilder();
             foreach (var id in idlist.OrderBy(q => { return q; }).ToList())
@@ -134,9 +134,9 @@ namespace NorraTia
                 sb.Append(id);
             }
 			{
-				Crc32 md5 = new Crc32();
+				Crc32 crc32 = new Crc32();
                 string ans = LAYOUTFILEPREFIX;
-                foreach (byte t in md5.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString())))
+                foreach (byte t in crc32.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString())))
                 {
                     // Each hash byte becomes two uppercase hex digits after the prefix. For
                     // example, bytes 0x0A,0xFF give "Layout_0AFF".
