@@ -43,19 +43,19 @@ namespace NorraTia
 
         private void StartProcess()
         {
-            Process process1 = new Process();
+            Process process = new Process();
             ProcessStartInfo info = new ProcessStartInfo("cmd.exe");
             info.WindowStyle = ProcessWindowStyle.Normal;
             info.WorkingDirectory = @"c:\";
             info.FileName = @"cmd.exe";
             // /c makes cmd.exe exit once dir has run.
             info.Arguments = "/c dir";
-            process1.StartInfo = info;
-            process1.Start();
+            process.StartInfo = info;
+            process.Start();
 
             // MainWindowHandle is IntPtr.Zero until the process has created a main window, and
             // Start does not wait for that.
-            IntPtr proc = process1.MainWindowHandle;
+            IntPtr mainWindowHandle = process.MainWindowHandle;
 
         }
     }
