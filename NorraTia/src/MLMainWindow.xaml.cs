@@ -29,7 +29,7 @@ namespace NorraTia
         private class ConsolePrinter : IAutoProcessor
         {
             ConsoleTextBox _tb;
-            StringBuilder _b = new StringBuilder();
+            StringBuilder _line = new StringBuilder();
 
             public ConsolePrinter(ConsoleTextBox tb)
             {
@@ -52,15 +52,15 @@ namespace NorraTia
 
                  if (c == '\n')
                  {
-                    _tb.Add(_b.ToString());
+                    _tb.Add(_line.ToString());
                     // Resetting Length empties the builder and keeps it for the next line.
-                    _b.Length = 0;
+                    _line.Length = 0;
                     return;
                  }
 
                  if (c >= ' ')
                  {
-                     _b.Append(c);
+                     _line.Append(c);
                  }
             }
 
