@@ -25,11 +25,11 @@ namespace NorraTia
         /// </summary>
         public static void CopyToClipboard(string html, string text)
         {
-            DataObject obj = new DataObject();
-            obj.SetData(DataFormats.Html, BuildHtmlFormat(html));
-            obj.SetData(DataFormats.Text, text);
-            obj.SetData(DataFormats.UnicodeText, text);
-            Clipboard.SetDataObject(obj, true);
+            DataObject data = new DataObject();
+            data.SetData(DataFormats.Html, BuildHtmlFormat(html));
+            data.SetData(DataFormats.Text, text);
+            data.SetData(DataFormats.UnicodeText, text);
+            Clipboard.SetDataObject(data, true);
         }
 
         /// <summary>
