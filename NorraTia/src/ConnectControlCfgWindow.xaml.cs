@@ -429,20 +429,18 @@ namespace NorraTia {
                                 {
                                     foreach (DLLFilterModeId f in s.FilterMode)
                                     {
-                                        int temp1;
-                                        temp1 = (int)f;
-                                        filter_mode_cb.Items.Add(Enum.GetName(typeof(DLLFilterModeId), temp1));
+                                        filter_mode_cb.Items.Add(Enum.GetName(typeof(DLLFilterModeId), (int)f));
                                     }
 
                                     // Attached before the stored filter mode is selected, so
                                     // setting that mode runs the handler, which refills the ODR
                                     // list for it.
                                     filter_mode_cb.SelectionChanged += new SelectionChangedEventHandler(filter_mode_cb_SelectionChanged);
-                                    Object tempo;
-                                    s.Get(p, out tempo);
+                                    Object value;
+                                    s.Get(p, out value);
                                     // Items are enum names, so the stored value is matched by its
                                     // string form.
-                                    filter_mode_cb.SelectedValue = tempo.ToString();
+                                    filter_mode_cb.SelectedValue = value.ToString();
                                     filter_mode_cb.Width = 150;
 
                                     Binding favourites_SelectedItem_binding = new Binding();
@@ -478,9 +476,9 @@ namespace NorraTia {
                                 sensor_loc_cb.SelectionChanged += new SelectionChangedEventHandler(sensor_loc_cb_SelectionChanged);
 
                                 {
-                                    Object tempo;
-                                    s.Get(p, out tempo);
-                                    sensor_loc_cb.SelectedValue = tempo.ToString();
+                                    Object value;
+                                    s.Get(p, out value);
+                                    sensor_loc_cb.SelectedValue = value.ToString();
                                     sensor_loc_cb.Width = 150;
 
                                     Binding favourites_SelectedItem_binding = new Binding();
@@ -511,17 +509,15 @@ namespace NorraTia {
 
                                 foreach (DllSpecialMode m in s.SpecialMode)
                                 {
-                                    int temp1;
-                                    temp1 = (int)m;
-                                    special_mode_cb.Items.Add(Enum.GetName(typeof(DllSpecialMode), temp1));
+                                    special_mode_cb.Items.Add(Enum.GetName(typeof(DllSpecialMode), (int)m));
                                 }
 
                                 special_mode_cb.SelectionChanged += new SelectionChangedEventHandler(special_mode_cb_SelectionChanged);
 
                                 {
-                                    Object tempo;
-                                    s.Get(p, out tempo);
-                                    special_mode_cb.SelectedValue = tempo.ToString();
+                                    Object value;
+                                    s.Get(p, out value);
+                                    special_mode_cb.SelectedValue = value.ToString();
                                     special_mode_cb.Width = 150;
 
                                     Binding favourites_SelectedItem_binding = new Binding();
@@ -571,9 +567,9 @@ namespace NorraTia {
                             interface_cb.SelectionChanged += new SelectionChangedEventHandler(interface_cb_SelectionChanged);
 
                             {
-                                Object tempo;
-                                s.Get(p, out tempo);
-                                interface_cb.SelectedValue = tempo.ToString();
+                                Object value;
+                                s.Get(p, out value);
+                                interface_cb.SelectedValue = value.ToString();
                                 interface_cb.Width = 150;
 
                                 Binding favourites_SelectedItem_binding = new Binding();
@@ -755,8 +751,8 @@ namespace NorraTia {
                             {
                                 cSettingsBox.Children.Add(panel);
 
-                                Object tempo;
-                                s.Get(p, out tempo);
+                                Object value;
+                                s.Get(p, out value);
                                 // 0 checks LSB and 1 checks dps/g; any other value leaves LSB
                                 // checked as created.
                                 if(s.UnitsSelected == 0)
