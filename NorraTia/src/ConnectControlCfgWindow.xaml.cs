@@ -443,12 +443,12 @@ namespace NorraTia {
                                     filter_mode_cb.SelectedValue = value.ToString();
                                     filter_mode_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    filter_mode_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    filter_mode_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -481,12 +481,12 @@ namespace NorraTia {
                                     sensor_loc_cb.SelectedValue = value.ToString();
                                     sensor_loc_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    sensor_loc_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    sensor_loc_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -520,12 +520,12 @@ namespace NorraTia {
                                     special_mode_cb.SelectedValue = value.ToString();
                                     special_mode_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    special_mode_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    special_mode_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -572,12 +572,12 @@ namespace NorraTia {
                                 interface_cb.SelectedValue = value.ToString();
                                 interface_cb.Width = 150;
 
-                                Binding favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                interface_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                Binding binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath(p);
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                interface_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                 StackPanel panel = new StackPanel();
                                 panel.Orientation = Orientation.Horizontal;
@@ -623,12 +623,12 @@ namespace NorraTia {
                             // The binding is attached after the first rate is selected. Its
                             // initial source-to-target transfer then selects the stored ODR when
                             // that value is one of the listed rates.
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            odr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            odr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -651,12 +651,12 @@ namespace NorraTia {
                             acc_fsr_cb.SelectedIndex = 0;
                             acc_fsr_cb.Width = 150;
 
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            acc_fsr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            acc_fsr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -679,12 +679,12 @@ namespace NorraTia {
                             gyr_fsr_cb.SelectedIndex = 0;
                             gyr_fsr_cb.Width = 150;
 
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            gyr_fsr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            gyr_fsr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -701,7 +701,7 @@ namespace NorraTia {
                         else if (p == "UnitsSelected")
                         {
                             StackPanel panel = null;
-                            Binding favourites_SelectedItem_binding = null;
+                            Binding binding = null;
 
                             // The units row appears only for boards that exposed an accelerometer
                             // or gyroscope flag before this property.
@@ -721,12 +721,12 @@ namespace NorraTia {
                                 
                                 this.lsb_rb = new RadioButton { Name = "lsb", Content = "LSB", IsChecked = true, GroupName = "DataUnits" };
                                 lsb_rb.Width = 75;
-                                favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath("lsb_rb");
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                lsb_rb.SetBinding(RadioButton.IsCheckedProperty, favourites_SelectedItem_binding);
+                                binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath("lsb_rb");
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                lsb_rb.SetBinding(RadioButton.IsCheckedProperty, binding);
                                 lsb_rb.Checked += new RoutedEventHandler(units_changed);
                                 lsb_rb.Margin = new Thickness(0, 7, 0, 0);
                                 panel.Children.Add(lsb_rb);
@@ -736,12 +736,12 @@ namespace NorraTia {
                             {
                                 this.dps_rb = new RadioButton { Name = "dps", Content = "dps/g", IsChecked = false, GroupName = "DataUnits" };
                                 dps_rb.Width = 75;
-                                favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath("dps_rb");
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                dps_rb.SetBinding(RadioButton.IsCheckedProperty, favourites_SelectedItem_binding);
+                                binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath("dps_rb");
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                dps_rb.SetBinding(RadioButton.IsCheckedProperty, binding);
                                 dps_rb.Checked += new RoutedEventHandler(units_changed);
                                 dps_rb.Margin = new Thickness(0,7,0,0);
                                 panel.Children.Add(dps_rb);
@@ -789,12 +789,12 @@ namespace NorraTia {
                                 cb_sec.SelectedIndex = 0;
                                 cb_sec.Width = 150;
 
-                                Binding favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                cb_sec.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                Binding binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath(p);
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                cb_sec.SetBinding(Selector.SelectedItemProperty, binding);
 
                                 StackPanel panel = new StackPanel();
                                 panel.Orientation = Orientation.Horizontal;
