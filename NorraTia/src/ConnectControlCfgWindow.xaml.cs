@@ -429,28 +429,26 @@ namespace NorraTia {
                                 {
                                     foreach (DLLFilterModeId f in s.FilterMode)
                                     {
-                                        int temp1;
-                                        temp1 = (int)f;
-                                        filter_mode_cb.Items.Add(Enum.GetName(typeof(DLLFilterModeId), temp1));
+                                        filter_mode_cb.Items.Add(Enum.GetName(typeof(DLLFilterModeId), (int)f));
                                     }
 
                                     // Attached before the stored filter mode is selected, so
                                     // setting that mode runs the handler, which refills the ODR
                                     // list for it.
                                     filter_mode_cb.SelectionChanged += new SelectionChangedEventHandler(filter_mode_cb_SelectionChanged);
-                                    Object tempo;
-                                    s.Get(p, out tempo);
+                                    Object value;
+                                    s.Get(p, out value);
                                     // Items are enum names, so the stored value is matched by its
                                     // string form.
-                                    filter_mode_cb.SelectedValue = tempo.ToString();
+                                    filter_mode_cb.SelectedValue = value.ToString();
                                     filter_mode_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    filter_mode_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    filter_mode_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -478,17 +476,17 @@ namespace NorraTia {
                                 sensor_loc_cb.SelectionChanged += new SelectionChangedEventHandler(sensor_loc_cb_SelectionChanged);
 
                                 {
-                                    Object tempo;
-                                    s.Get(p, out tempo);
-                                    sensor_loc_cb.SelectedValue = tempo.ToString();
+                                    Object value;
+                                    s.Get(p, out value);
+                                    sensor_loc_cb.SelectedValue = value.ToString();
                                     sensor_loc_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    sensor_loc_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    sensor_loc_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -511,25 +509,23 @@ namespace NorraTia {
 
                                 foreach (DllSpecialMode m in s.SpecialMode)
                                 {
-                                    int temp1;
-                                    temp1 = (int)m;
-                                    special_mode_cb.Items.Add(Enum.GetName(typeof(DllSpecialMode), temp1));
+                                    special_mode_cb.Items.Add(Enum.GetName(typeof(DllSpecialMode), (int)m));
                                 }
 
                                 special_mode_cb.SelectionChanged += new SelectionChangedEventHandler(special_mode_cb_SelectionChanged);
 
                                 {
-                                    Object tempo;
-                                    s.Get(p, out tempo);
-                                    special_mode_cb.SelectedValue = tempo.ToString();
+                                    Object value;
+                                    s.Get(p, out value);
+                                    special_mode_cb.SelectedValue = value.ToString();
                                     special_mode_cb.Width = 150;
 
-                                    Binding favourites_SelectedItem_binding = new Binding();
-                                    favourites_SelectedItem_binding.Source = this.s;
-                                    favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                    favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                    favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                    special_mode_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                    Binding binding = new Binding();
+                                    binding.Source = this.s;
+                                    binding.Path = new PropertyPath(p);
+                                    binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                    binding.Mode = BindingMode.TwoWay;
+                                    special_mode_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                     StackPanel panel = new StackPanel();
                                     panel.Orientation = Orientation.Horizontal;
@@ -571,17 +567,17 @@ namespace NorraTia {
                             interface_cb.SelectionChanged += new SelectionChangedEventHandler(interface_cb_SelectionChanged);
 
                             {
-                                Object tempo;
-                                s.Get(p, out tempo);
-                                interface_cb.SelectedValue = tempo.ToString();
+                                Object value;
+                                s.Get(p, out value);
+                                interface_cb.SelectedValue = value.ToString();
                                 interface_cb.Width = 150;
 
-                                Binding favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                interface_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                Binding binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath(p);
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                interface_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                                 StackPanel panel = new StackPanel();
                                 panel.Orientation = Orientation.Horizontal;
@@ -627,12 +623,12 @@ namespace NorraTia {
                             // The binding is attached after the first rate is selected. Its
                             // initial source-to-target transfer then selects the stored ODR when
                             // that value is one of the listed rates.
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            odr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            odr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -655,12 +651,12 @@ namespace NorraTia {
                             acc_fsr_cb.SelectedIndex = 0;
                             acc_fsr_cb.Width = 150;
 
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            acc_fsr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            acc_fsr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -683,12 +679,12 @@ namespace NorraTia {
                             gyr_fsr_cb.SelectedIndex = 0;
                             gyr_fsr_cb.Width = 150;
 
-                            Binding favourites_SelectedItem_binding = new Binding();
-                            favourites_SelectedItem_binding.Source = this.s;
-                            favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                            favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                            favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                            gyr_fsr_cb.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                            Binding binding = new Binding();
+                            binding.Source = this.s;
+                            binding.Path = new PropertyPath(p);
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            binding.Mode = BindingMode.TwoWay;
+                            gyr_fsr_cb.SetBinding(Selector.SelectedItemProperty, binding);
 
                             StackPanel panel = new StackPanel();
                             panel.Orientation = Orientation.Horizontal;
@@ -705,7 +701,7 @@ namespace NorraTia {
                         else if (p == "UnitsSelected")
                         {
                             StackPanel panel = null;
-                            Binding favourites_SelectedItem_binding = null;
+                            Binding binding = null;
 
                             // The units row appears only for boards that exposed an accelerometer
                             // or gyroscope flag before this property.
@@ -725,12 +721,12 @@ namespace NorraTia {
                                 
                                 this.lsb_rb = new RadioButton { Name = "lsb", Content = "LSB", IsChecked = true, GroupName = "DataUnits" };
                                 lsb_rb.Width = 75;
-                                favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath("lsb_rb");
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                lsb_rb.SetBinding(RadioButton.IsCheckedProperty, favourites_SelectedItem_binding);
+                                binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath("lsb_rb");
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                lsb_rb.SetBinding(RadioButton.IsCheckedProperty, binding);
                                 lsb_rb.Checked += new RoutedEventHandler(units_changed);
                                 lsb_rb.Margin = new Thickness(0, 7, 0, 0);
                                 panel.Children.Add(lsb_rb);
@@ -740,12 +736,12 @@ namespace NorraTia {
                             {
                                 this.dps_rb = new RadioButton { Name = "dps", Content = "dps/g", IsChecked = false, GroupName = "DataUnits" };
                                 dps_rb.Width = 75;
-                                favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath("dps_rb");
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                dps_rb.SetBinding(RadioButton.IsCheckedProperty, favourites_SelectedItem_binding);
+                                binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath("dps_rb");
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                dps_rb.SetBinding(RadioButton.IsCheckedProperty, binding);
                                 dps_rb.Checked += new RoutedEventHandler(units_changed);
                                 dps_rb.Margin = new Thickness(0,7,0,0);
                                 panel.Children.Add(dps_rb);
@@ -755,8 +751,8 @@ namespace NorraTia {
                             {
                                 cSettingsBox.Children.Add(panel);
 
-                                Object tempo;
-                                s.Get(p, out tempo);
+                                Object value;
+                                s.Get(p, out value);
                                 // 0 checks LSB and 1 checks dps/g; any other value leaves LSB
                                 // checked as created.
                                 if(s.UnitsSelected == 0)
@@ -793,12 +789,12 @@ namespace NorraTia {
                                 cb_sec.SelectedIndex = 0;
                                 cb_sec.Width = 150;
 
-                                Binding favourites_SelectedItem_binding = new Binding();
-                                favourites_SelectedItem_binding.Source = this.s;
-                                favourites_SelectedItem_binding.Path = new PropertyPath(p);
-                                favourites_SelectedItem_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                favourites_SelectedItem_binding.Mode = BindingMode.TwoWay;
-                                cb_sec.SetBinding(Selector.SelectedItemProperty, favourites_SelectedItem_binding);
+                                Binding binding = new Binding();
+                                binding.Source = this.s;
+                                binding.Path = new PropertyPath(p);
+                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                                binding.Mode = BindingMode.TwoWay;
+                                cb_sec.SetBinding(Selector.SelectedItemProperty, binding);
 
                                 StackPanel panel = new StackPanel();
                                 panel.Orientation = Orientation.Horizontal;
