@@ -127,9 +127,9 @@ namespace NorraTia
                     lbly.Content = ("Y = " + ((int)y).ToString());
                     lblz.Content = ("Z = " + ((int)z).ToString());
 
-                    x = (double)(x * Math.PI / 180);
-                    y = (double)(y * Math.PI / 180);
-                    z = (double)(z * Math.PI / 180);
+                    x = x * Math.PI / 180;
+                    y = y * Math.PI / 180;
+                    z = z * Math.PI / 180;
 
                     // setFSR must have run with a nonzero FSR before raw samples arrive, because
                     // _FSRCalculation starts at 0.
@@ -166,9 +166,9 @@ namespace NorraTia
                     lbly.Content = ("Y = " + ((int)y).ToString());
                     lblz.Content = ("Z = " + ((int)z).ToString());
 
-                    x = (double)(x * Math.PI / 180);
-                    y = (double)(y * Math.PI / 180);
-                    z = (double)(z * Math.PI / 180);
+                    x = x * Math.PI / 180;
+                    y = y * Math.PI / 180;
+                    z = z * Math.PI / 180;
                     _roll = Math.Atan(data.F1 / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
                     _pitch = Math.Atan((-1 * data.F0) / Math.Sqrt(Math.Pow(data.F1, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
                     _yaw = Math.Atan((-1 * data.F2) / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F1, 2))) * 180 / Math.PI;
