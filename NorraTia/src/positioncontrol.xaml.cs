@@ -180,18 +180,18 @@ namespace NorraTia
                 // Each line has length 50 from a centre that must match the StartPoint values in
                 // the XAML (75,50 / 75,150 / 75,250). Screen y grows downward, so subtracting sin
                 // makes positive angles point up: 0 gives (125,50) and +90 gives (75,0).
-                double xEnd = 75.0 + Math.Cos(x) * length;
-                double yEnd = 50.0 - Math.Sin(x) * length;
+                double xLineEndX = 75.0 + Math.Cos(x) * length;
+                double xLineEndY = 50.0 - Math.Sin(x) * length;
 
-                double xEnd1 = 75.0 + Math.Cos(y) * length;
-                double yEnd1 = 150.0 - Math.Sin(y) * length;
+                double yLineEndX = 75.0 + Math.Cos(y) * length;
+                double yLineEndY = 150.0 - Math.Sin(y) * length;
 
-                double xEnd2 = 75.0 + Math.Cos(z) * length;
-                double yEnd2 = 250.0 - Math.Sin(z) * length;
+                double zLineEndX = 75.0 + Math.Cos(z) * length;
+                double zLineEndY = 250.0 - Math.Sin(z) * length;
 
-                xEndPoint = new Point(xEnd, yEnd);
-                yEndPoint = new Point(xEnd1, yEnd1);
-                zEndPoint = new Point(xEnd2, yEnd2);
+                xEndPoint = new Point(xLineEndX, xLineEndY);
+                yEndPoint = new Point(yLineEndX, yLineEndY);
+                zEndPoint = new Point(zLineEndX, zLineEndY);
                 rollVal = _histroll;
                 yawVal = _yaw;
                 pitchVal = (-1) * _histpitch; // multiplied by -1 to visualize properly, since everything else was inverted
