@@ -315,9 +315,9 @@ namespace NorraTia
         {
             if (FSR != 0)
             {
-                int iCalculateFSR1 = fullDAC / FSR;
-                _FSRCalculation = iCalculateFSR1;
-                slope = ((double)180) / ((double)(2 * iCalculateFSR1));
+                int countsPerUnit = fullDAC / FSR;
+                _FSRCalculation = countsPerUnit;
+                slope = ((double)180) / ((double)(2 * countsPerUnit));
             }
         }
 
