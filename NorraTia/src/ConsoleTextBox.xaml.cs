@@ -36,8 +36,7 @@ namespace NorraTia
             // non-empty, so Count - 1 is never negative here.
             if (updated && IsAutoScroll) 
             {
-                object lastItem = cList.Items[cList.Items.Count - 1];
-                cList.ScrollIntoView(lastItem);
+                cList.ScrollIntoView(cList.Items[cList.Items.Count - 1]);
             }
         }
 
@@ -52,8 +51,7 @@ namespace NorraTia
             dialog.Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*";
             dialog.DefaultExt = "txt";
             dialog.AddExtension = true;
-            bool? result = dialog.ShowDialog();
-            if (result != true)
+            if (dialog.ShowDialog() != true)
                 return;            
             try
             {

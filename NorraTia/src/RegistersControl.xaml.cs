@@ -118,8 +118,7 @@ namespace NorraTia
             dlg.Filter = "Text files|*.txt|All files (*.*)|*.*";
             dlg.DefaultExt = "txt";
             dlg.AddExtension = true;
-            bool? result = dlg.ShowDialog();
-            if (result != true)
+            if (dlg.ShowDialog() != true)
                 return;
             Properties.Settings.Default.RegDumpFileName = dlg.FileName;
         }
@@ -529,8 +528,7 @@ namespace NorraTia
             while ((s = sr.ReadLine()) != null)
             {
                 line_index++;
-                string theDelimiter = "\t";
-                string[] words = s.Split(theDelimiter.ToCharArray());
+                string[] words = s.Split("\t".ToCharArray());
                 if (words.Count() == 3)
                 {
                     try
