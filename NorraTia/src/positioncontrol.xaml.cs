@@ -127,9 +127,9 @@ namespace NorraTia
                     lbly.Content = ("Y = " + ((int)y).ToString());
                     lblz.Content = ("Z = " + ((int)z).ToString());
 
-                    x = (double)(x * Math.PI / 180);
-                    y = (double)(y * Math.PI / 180);
-                    z = (double)(z * Math.PI / 180);
+                    x = x * Math.PI / 180;
+                    y = y * Math.PI / 180;
+                    z = z * Math.PI / 180;
 
                     // setFSR must have run with a nonzero FSR before raw samples arrive, because
                     // _FSRCalculation starts at 0.
@@ -166,9 +166,9 @@ namespace NorraTia
                     lbly.Content = ("Y = " + ((int)y).ToString());
                     lblz.Content = ("Z = " + ((int)z).ToString());
 
-                    x = (double)(x * Math.PI / 180);
-                    y = (double)(y * Math.PI / 180);
-                    z = (double)(z * Math.PI / 180);
+                    x = x * Math.PI / 180;
+                    y = y * Math.PI / 180;
+                    z = z * Math.PI / 180;
                     _roll = Math.Atan(data.F1 / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
                     _pitch = Math.Atan((-1 * data.F0) / Math.Sqrt(Math.Pow(data.F1, 2) + Math.Pow(data.F2, 2))) * 180 / Math.PI;
                     _yaw = Math.Atan((-1 * data.F2) / Math.Sqrt(Math.Pow(data.F0, 2) + Math.Pow(data.F1, 2))) * 180 / Math.PI;
@@ -180,18 +180,18 @@ namespace NorraTia
                 // Each line has length 50 from a centre that must match the StartPoint values in
                 // the XAML (75,50 / 75,150 / 75,250). Screen y grows downward, so subtracting sin
                 // makes positive angles point up: 0 gives (125,50) and +90 gives (75,0).
-                double xEnd = 75.0 + Math.Cos(x) * length;
-                double yEnd = 50.0 - Math.Sin(x) * length;
+                double xLineEndX = 75.0 + Math.Cos(x) * length;
+                double xLineEndY = 50.0 - Math.Sin(x) * length;
 
-                double xEnd1 = 75.0 + Math.Cos(y) * length;
-                double yEnd1 = 150.0 - Math.Sin(y) * length;
+                double yLineEndX = 75.0 + Math.Cos(y) * length;
+                double yLineEndY = 150.0 - Math.Sin(y) * length;
 
-                double xEnd2 = 75.0 + Math.Cos(z) * length;
-                double yEnd2 = 250.0 - Math.Sin(z) * length;
+                double zLineEndX = 75.0 + Math.Cos(z) * length;
+                double zLineEndY = 250.0 - Math.Sin(z) * length;
 
-                xEndPoint = new Point(xEnd, yEnd);
-                yEndPoint = new Point(xEnd1, yEnd1);
-                zEndPoint = new Point(xEnd2, yEnd2);
+                xEndPoint = new Point(xLineEndX, xLineEndY);
+                yEndPoint = new Point(yLineEndX, yLineEndY);
+                zEndPoint = new Point(zLineEndX, zLineEndY);
                 rollVal = _histroll;
                 yawVal = _yaw;
                 pitchVal = (-1) * _histpitch; // multiplied by -1 to visualize properly, since everything else was inverted
@@ -315,9 +315,9 @@ namespace NorraTia
         {
             if (FSR != 0)
             {
-                int iCalculateFSR1 = fullDAC / FSR;
-                _FSRCalculation = iCalculateFSR1;
-                slope = ((double)180) / ((double)(2 * iCalculateFSR1));
+                int countsPerUnit = fullDAC / FSR;
+                _FSRCalculation = countsPerUnit;
+                slope = ((double)180) / ((double)(2 * countsPerUnit));
             }
         }
 
