@@ -241,13 +241,13 @@ namespace NorraTia
             int outsensorid;
             if (IDLTools.OpenSensorEx(Interface, intoptions, options, out outsensorid))
             {
-                sensorid = (int)outsensorid;
+                sensorid = outsensorid;
                 return true;
             }
             else
             {
                 // Matches SENSORIDERROR.
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
             
@@ -264,13 +264,13 @@ namespace NorraTia
             int outsensorid;
             if (IDLTools.OpenSensorSecEx(Interface, intoptions, options, options1, out outsensorid))
             {
-                sensorid = (int)outsensorid;
+                sensorid = outsensorid;
                 return true;
             }
             else
             {
                 // Matches SENSORIDERROR, as in OpenSensorEx.
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
         }
