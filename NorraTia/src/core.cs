@@ -241,7 +241,7 @@ namespace NorraTia
                 int sensorId;
                 // 0xFFFF means no second I2C address, so only the single-address open is used.
                 // Otherwise Options1 is passed as well.
-                if (cfg.Drv.GetSettings().I2CAddress1 == 0xFFFF)
+                if (cfg.Drv.GetSettings().I2CAddress1 == BoardBase.SettingsBase.I2CADDRESS1NOTSET)
                 {
                     if (!_dll.OpenSensorEx(cfg.Drv.GetSettings().Interface, cfg.Drv.GetSettings().IntOptions, cfg.Drv.GetSettings().Options, out sensorId))
                         throw new Exception("Open '" + cfg.Id + "' sensor error");
@@ -253,7 +253,7 @@ namespace NorraTia
                 }
 
                 // A zero id counts as a failure even when the open call returned true.
-                if (sensorId == 0)
+                if (sensorId == ToolsDLL.SENSORIDERROR)
                     throw new Exception("FW reports Open '" + cfg.Id + "' sensor error");
 
                 cfg.Drv.SensorId = sensorId;
@@ -279,7 +279,7 @@ namespace NorraTia
 
             catch (Exception ex)
             {
-                if (cfg.Drv != null && cfg.Drv.SensorId != 0)
+                if (cfg.Drv != null && cfg.Drv.SensorId != ToolsDLL.SENSORIDERROR)
                     _dll.CloseSensorEx(cfg.Drv.SensorId);
                 cfg.Drv = null;
                 cfg.IsRunning = false;
