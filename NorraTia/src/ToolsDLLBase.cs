@@ -166,13 +166,13 @@ namespace NorraTia
                             fnc.Parameters[i].Style = ParamStyle.Unknown;
                         else
                         {
-                            if (desc.ParamStyle[i].StartsWith("@"))
+                            if (desc.ParamStyle[i].StartsWith(Param.ENUMMARK))
                             {
                                 try
                                 {
                                     // A style such as "@X" resolves to the type "NorraTia.X" in
                                     // this assembly.
-                                    fnc.Parameters[i].EnumType = _thisassembly.GetType("NorraTia." + desc.ParamStyle[i].Substring("@".Length), true);
+                                    fnc.Parameters[i].EnumType = _thisassembly.GetType("NorraTia." + desc.ParamStyle[i].Substring(Param.ENUMMARK.Length), true);
                                     fnc.Parameters[i].Style = ParamStyle.Enum;
                                 }
                                 catch
