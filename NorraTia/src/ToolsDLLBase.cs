@@ -41,7 +41,7 @@ namespace NorraTia
         public DeviceID DeviceId = DeviceID.Garnet;
         public int SecondaryDeviceType = disDeviceType.DEV_NONE; // Tools
         public int PrimaryDeviceType = disDeviceType.DEV_NONE; // Camera
-        private DLLFuncConcurrentQueue _data = new DLLFuncConcurrentQueue();
+        private DLLFuncConcurrentQueue _fncqueue = new DLLFuncConcurrentQueue();
         private ConcurrentQueue<DLLData> _dlldata = new ConcurrentQueue<DLLData>();
         public DLLFunc LastErrorDLLFunc = default(DLLFunc);
         private bool _ishangup = false;
@@ -201,7 +201,7 @@ namespace NorraTia
         public DLLFunc Run(DLLFunc fnc)
         {
             fnc.Status = DLLFunc.FncStatus.Waiting;
-            _data.Enqueue(fnc);
+            _fncqueue.Enqueue(fnc);
             return fnc;
         }
         #endregion
@@ -326,7 +326,7 @@ namespace NorraTia
         private void RunThread()
         {
             // maybe data may left there
-            _data.UnlockEnqueue();
+            _fncqueue.UnlockEnqueue();
             // Signalled once calls are taken and IsRunning is true, which StartThread's caller
             // reads next.
             _status = DLLStatus.Idle;
@@ -335,14 +335,14 @@ namespace NorraTia
             while (true)
             {
                 _status = DLLStatus.Idle;
-                _data.WaitNotEmpty();
+                _fncqueue.WaitNotEmpty();
                 _status = DLLStatus.Working;
                 // The stop flag is checked after the wait, so CancelWait ends the loop even with
                 // calls still queued; those calls are not run.
                 if (_isneedtostop)
                     break;
                 
-                DLLFunc fnc = _data.Dequeue();
+                DLLFunc fnc = _fncqueue.Dequeue();
                 if (fnc != null)
                 {
                     if (!fnc.IsFilled)
@@ -371,7 +371,7 @@ namespace NorraTia
                     {
                         fnc.IsError = true;
                         fnc.Status = DLLFunc.FncStatus.Error;
-                        _data.Clear();
+                        _fncqueue.Clear();
                     }
                     fnc.Done(funcresult);
 
@@ -388,7 +388,7 @@ namespace NorraTia
             }
 
             // block additional not finished functions
-            _data.LockEnqueue();
+            _fncqueue.LockEnqueue();
             _status = DLLStatus.Unknown;
             FinitDLL();
             _threadstopped.Set();
@@ -411,7 +411,7 @@ namespace NorraTia
             _pauseprocevent.Set();
 
             _isneedtostop = true;
-            _data.CancelWait();
+            _fncqueue.CancelWait();
             // The worker gets 500 ms to leave its loop. If it does not, it is aborted and IsHangup
             // becomes true, and PowerOffDLL is skipped because the library may still be inside a
             // call.
@@ -472,9 +472,9 @@ namespace NorraTia
             // The array is pinned so the GC cannot move it while the structure is read. It must
             // hold at least Marshal.SizeOf(T) bytes.
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            var stuff = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+            var structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
             handle.Free();
-            return stuff;
+            return structure;
         }
     }
 }
