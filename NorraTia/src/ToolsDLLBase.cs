@@ -212,8 +212,7 @@ namespace NorraTia
             // The same byte array sits in the parameter list and is returned, so whatever the call
             // writes into it is what the caller receives. On error the method returns null
             // instead.
-            object[] funcparams = new object[4] { (int)i, (uint)address, data, (uint)size };
-            DLLFunc fnc = Run("ReadMem", funcparams);
+            DLLFunc fnc = Run("ReadMem", new object[4] { (int)i, (uint)address, data, (uint)size });
             // This blocks the caller until the worker has finished the call.
             fnc.WaitTillFinished();
             if (fnc.IsError)
@@ -222,8 +221,7 @@ namespace NorraTia
         }
         public byte? ReadReg(DLLInterfaceIndex i, long address)
         {
-            object[] funcparams = new object[2] { (int)i, (uint)address };
-            DLLFunc fnc = Run("ReadReg", funcparams);
+            DLLFunc fnc = Run("ReadReg", new object[2] { (int)i, (uint)address });
             fnc.WaitTillFinished();
             if (fnc.IsError)
                 return null;
