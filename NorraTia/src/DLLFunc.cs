@@ -361,17 +361,17 @@ namespace NorraTia
             get
             {
                 if (Parameters == null) return EMPTY;
-                object[] z = new object[Parameters.Length];
+                object[] values = new object[Parameters.Length];
                 for (int i = 0; i < Parameters.Length; i++)
                 {
                     // FileName parameters are passed as absolute paths, resolved against the
                     // script directory.
                     if (Parameters[i].Style == ParamStyle.FileName)
-                        z[i] = RelativeToAbsolute(Parameters[i].StrValue);
+                        values[i] = RelativeToAbsolute(Parameters[i].StrValue);
                     else
-                        z[i] = Parameters[i].ObjValue;
+                        values[i] = Parameters[i].ObjValue;
                 }
-                return z;
+                return values;
             }
             set
             {
