@@ -309,7 +309,7 @@ namespace NorraTia
             _thread = null;
         }
 
-        private int Process(AsyncBuf b, byte[] data, int index, int size)
+        private int Process(AsyncBuf b, byte[] data, int size, int index)
         {
             int result;
             // The lock lets one caller use a buffer at a time, so a second writer waits until the
