@@ -19,7 +19,7 @@ namespace NorraTia
 		{
 			// Registered before the App exists, so failures while it is built also reach the
 			// handler.
-			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(MyHandler);
+			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
 			App app = new App();
 			app.InitializeComponent();
 			app.Run();
@@ -39,7 +39,7 @@ namespace NorraTia
 			text.Append(LF);
 		}
 
-		private static void MyHandler(object sender, UnhandledExceptionEventArgs args)
+		private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs args)
 		{
 		    Core core = ((App)Current).TheCore;
 			Exception e = (Exception)args.ExceptionObject;
