@@ -91,7 +91,7 @@ namespace NorraTia
         protected static int Delay(int timems)
         {
             Thread.Sleep(timems);
-            return 0;
+            return GT_OK;
         }
 
         public int EnableDataBuf(int sensorid, int intregaddr, int intregdata, int buffersize, int size, byte[] data)
@@ -200,7 +200,7 @@ namespace NorraTia
             {
                 return false;
             }
-            if ((int)fn.Result == 0)
+            if ((int)fn.Result == GT_OK)
             {
                 return true;
             }
