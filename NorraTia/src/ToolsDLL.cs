@@ -91,7 +91,7 @@ namespace NorraTia
         protected static int Delay(int timems)
         {
             Thread.Sleep(timems);
-            return 0;
+            return GT_OK;
         }
 
         public int EnableDataBuf(int sensorid, int intregaddr, int intregdata, int buffersize, int size, byte[] data)
@@ -200,7 +200,7 @@ namespace NorraTia
             {
                 return false;
             }
-            if ((int)fn.Result == 0)
+            if ((int)fn.Result == GT_OK)
             {
                 return true;
             }
@@ -241,13 +241,13 @@ namespace NorraTia
             int outsensorid;
             if (IDLTools.OpenSensorEx(Interface, intoptions, options, out outsensorid))
             {
-                sensorid = (int)outsensorid;
+                sensorid = outsensorid;
                 return true;
             }
             else
             {
                 // Matches SENSORIDERROR.
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
             
@@ -264,13 +264,13 @@ namespace NorraTia
             int outsensorid;
             if (IDLTools.OpenSensorSecEx(Interface, intoptions, options, options1, out outsensorid))
             {
-                sensorid = (int)outsensorid;
+                sensorid = outsensorid;
                 return true;
             }
             else
             {
                 // Matches SENSORIDERROR, as in OpenSensorEx.
-                sensorid = 0;
+                sensorid = SENSORIDERROR;
                 return false;
             }
         }
